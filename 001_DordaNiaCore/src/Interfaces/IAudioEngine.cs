@@ -1,0 +1,23 @@
+using DordaNia.Core.Models;
+
+namespace DordaNia.Core.Interfaces;
+
+/// <summary>Evento emitido al terminar de reproducirse un track.</summary>
+/// <param name="item">Elemento del playout cuya reproducción terminó.</param>
+public class TrackEndedEventArgs(PlayoutItem item) : EventArgs
+{
+    /// <summary>Elemento del playout cuya reproducción terminó.</summary>
+    public PlayoutItem Item { get; } = item;
+}
+
+/// <summary>Evento emitido periódicamente con los niveles de audio del mixer.</summary>
+/// <param name="leftDb">Nivel del canal izquierdo, en dBFS.</param>
+/// <param name="rightDb">Nivel del canal derecho, en dBFS.</param>
+public class LevelMeterEventArgs(float leftDb, float rightDb) : EventArgs
+{
+    /// <summary>Nivel del canal izquierdo, en dBFS.</summary>
+    public float LeftDb { get; } = leftDb;
+
+    /// <summary>Nivel del canal derecho, en dBFS.</summary>
+    public float RightDb { get; } = rightDb;
+}

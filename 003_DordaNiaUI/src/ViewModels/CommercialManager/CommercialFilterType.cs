@@ -1,0 +1,17 @@
+using DordaNia.Core.Models;
+using DordaNia.Data.Models;
+
+namespace DordaNia.UI.ViewModels.CommercialManager;
+
+/// <summary>
+/// Filter options for the commercial list; All is the first value.
+/// </summary>
+public enum CommercialFilterType
+{
+    All,
+    Active,
+    ExpiringSoon,
+    Scheduled,
+    Expired,
+    Inactive,
+}
