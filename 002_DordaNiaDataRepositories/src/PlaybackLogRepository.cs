@@ -24,7 +24,7 @@ public class PlaybackLogRepository
     {
         using var ctx = Ctx();
         var q = ctx.PlaybackLogs.Include(l => l.Ad)
-            .Where(l => l.Ad.Category == AdCategory.Advertisement)
+            .Where(l => l.Ad.Category == AdCategory.Commercial)
             .AsQueryable();
 
         // The all-clients label from the picker means no client filter, same as null or empty.
@@ -47,7 +47,7 @@ public class PlaybackLogRepository
         using var ctx = Ctx();
         return await ctx.PlaybackLogs
             .Include(l => l.Ad)
-            .Where(l => l.Ad.Category == AdCategory.Advertisement && l.Ad.Client != "")
+            .Where(l => l.Ad.Category == AdCategory.Commercial && l.Ad.Client != "")
             .Select(l => l.Ad.Client)
             .Distinct()
             .OrderBy(c => c).ToListAsync();

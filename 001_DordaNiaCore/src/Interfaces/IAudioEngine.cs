@@ -21,3 +21,26 @@ public class LevelMeterEventArgs(float leftDb, float rightDb) : EventArgs
     /// <summary>Nivel del canal derecho, en dBFS.</summary>
     public float RightDb { get; } = rightDb;
 }
+
+/// <summary>Un reproductor de un solo elemento del playout con su cadena de audio.</summary>
+public interface IAudioEngine : IDisposable
+{
+    event EventHandler<TrackEndedEventArgs>? TrackEnded;
+    event EventHandler<LevelMeterEventArgs>? LevelChanged;
+
+    int DeviceNumber { get; set; }
+    bool IsPlaying { get; }
+    float TargetLufs { get; set; }
+    TimeSpan Position { get; }
+    TimeSpan Duration { get; }
+    float CueOutSeconds { get; }
+    float Volume { get; set; }
+    float Duck { get; set; }
+
+    void SetVstActive(bool active);
+    Task LoadAsync(PlayoutItem item);
+    void Play();
+    void Pause();
+    void Stop();
+    void Seek(TimeSpan position);
+}

@@ -59,22 +59,8 @@ namespace DordaNia.Data
             AddColumnIfMissing(conn, "Advertisements", "ScheduledSlots","TEXT NOT NULL DEFAULT '[]'");
             AddColumnIfMissing(conn, "Advertisements", "CueOut",        "REAL NOT NULL DEFAULT 0");
 
-            // CommercialBlock new fields
-            AddColumnIfMissing(conn, "CommercialBlocks", "ScheduledTimes",  "TEXT NOT NULL DEFAULT '[]'");
-            AddColumnIfMissing(conn, "CommercialBlocks", "ShuffleAds",      "INTEGER NOT NULL DEFAULT 0");
-            AddColumnIfMissing(conn, "CommercialBlocks", "DelayEnabled",    "INTEGER NOT NULL DEFAULT 0");
-            AddColumnIfMissing(conn, "CommercialBlocks", "DelayMinFrom",    "INTEGER NOT NULL DEFAULT 3");
-            AddColumnIfMissing(conn, "CommercialBlocks", "DelayMinTo",      "INTEGER NOT NULL DEFAULT 5");
-            AddColumnIfMissing(conn, "CommercialBlocks", "IntroBumperTrackId", "INTEGER NULL");
-            AddColumnIfMissing(conn, "CommercialBlocks", "OutroBumperTrackId", "INTEGER NULL");
-
             // ScheduleBlock new fields
             AddColumnIfMissing(conn, "ScheduleBlocks", "RotationId", "INTEGER NULL");
-
-            // Rotation new fields
-            AddColumnIfMissing(conn, "Rotations", "MinHoursBetweenSameArtist", "INTEGER NOT NULL DEFAULT 2");
-            AddColumnIfMissing(conn, "Rotations", "MinHoursBetweenSameSong",   "INTEGER NOT NULL DEFAULT 24");
-            AddColumnIfMissing(conn, "Rotations", "MinSongsBetweenSameArtist", "INTEGER NOT NULL DEFAULT 6");
 
             // New tables
             CreateTableIfMissing(conn, "Rotations", @"
@@ -166,6 +152,20 @@ namespace DordaNia.Data
                 CategoryName TEXT    NOT NULL DEFAULT '',
                 PlayedAt     TEXT    NOT NULL
             )");
+
+            // CommercialBlock new fields
+            AddColumnIfMissing(conn, "CommercialBlocks", "ScheduledTimes",  "TEXT NOT NULL DEFAULT '[]'");
+            AddColumnIfMissing(conn, "CommercialBlocks", "ShuffleAds",      "INTEGER NOT NULL DEFAULT 0");
+            AddColumnIfMissing(conn, "CommercialBlocks", "DelayEnabled",    "INTEGER NOT NULL DEFAULT 0");
+            AddColumnIfMissing(conn, "CommercialBlocks", "DelayMinFrom",    "INTEGER NOT NULL DEFAULT 3");
+            AddColumnIfMissing(conn, "CommercialBlocks", "DelayMinTo",      "INTEGER NOT NULL DEFAULT 5");
+            AddColumnIfMissing(conn, "CommercialBlocks", "IntroBumperTrackId", "INTEGER NULL");
+            AddColumnIfMissing(conn, "CommercialBlocks", "OutroBumperTrackId", "INTEGER NULL");
+
+            // Rotation new fields
+            AddColumnIfMissing(conn, "Rotations", "MinHoursBetweenSameArtist", "INTEGER NOT NULL DEFAULT 2");
+            AddColumnIfMissing(conn, "Rotations", "MinHoursBetweenSameSong",   "INTEGER NOT NULL DEFAULT 24");
+            AddColumnIfMissing(conn, "Rotations", "MinSongsBetweenSameArtist", "INTEGER NOT NULL DEFAULT 6");
 
             // Runs last, after TrackPlayLogs and the Tracks columns are guaranteed to exist.
             ApplyDataFixes(conn);
