@@ -1,12 +1,3 @@
-using System.Windows;
-using DordaNia.Core.Models;
-using DordaNia.Core.Services;
-using DordaNia.Data;
-using DordaNia.Data.Models;
-using DordaNia.Data.Repositories;
-using DordaNia.Data.Services;
-using DordaNia.UI.Helpers;
-
 namespace DordaNia.UI.ViewModels;
 
 /// <summary>

@@ -104,49 +104,49 @@ public class QueueItemViewModel : INotifyPropertyChanged
         // Any type not listed, including music, is labelled and iconed as music.
         TypeLabel = item.Type switch
         {
-            PlayoutItemType.Comercial => "COMERCIALS",
+            PlayoutItemType.Advertisement => "COMERCIALS",
             PlayoutItemType.Jingle => "JINGLE",
             PlayoutItemType.Sweeper => "SWEEPER",
-            PlayoutItemType.Cartucho => "VOICE",
-            PlayoutItemType.Programatge => "NEWS",
+            PlayoutItemType.Voice => "VOICE",
+            PlayoutItemType.News => "NEWS",
             PlayoutItemType.Directe => "LIVE",
-            PlayoutItemType.Stream => "STREAM",
-            PlayoutItemType.Satellite => "SAT",
+            PlayoutItemType.UrlStream => "STREAM",
+            PlayoutItemType.LiveInput => "SAT",
             _ => "MUSIC"
         };
 
         TypeIconKind = item.Type switch
         {
-            PlayoutItemType.Comercial => PackIconMaterialKind.Bullhorn,
+            PlayoutItemType.Advertisement => PackIconMaterialKind.Bullhorn,
             PlayoutItemType.Jingle => PackIconMaterialKind.Bell,
             PlayoutItemType.Sweeper => PackIconMaterialKind.Waveform,
-            PlayoutItemType.Cartucho => PackIconMaterialKind.Microphone,
-            PlayoutItemType.Programatge => PackIconMaterialKind.Newspaper,
+            PlayoutItemType.Voice => PackIconMaterialKind.Microphone,
+            PlayoutItemType.News => PackIconMaterialKind.Newspaper,
             PlayoutItemType.Directe => PackIconMaterialKind.AccountVoice,
-            PlayoutItemType.Stream => PackIconMaterialKind.AccessPoint,
-            PlayoutItemType.Satellite => PackIconMaterialKind.RadioTower,
+            PlayoutItemType.UrlStream => PackIconMaterialKind.AccessPoint,
+            PlayoutItemType.LiveInput => PackIconMaterialKind.RadioTower,
             _ => PackIconMaterialKind.Music
         };
 
         (RowBackground, RowBackgroundHover) = item.Type switch
         {
-            PlayoutItemType.Comercial => (new SolidColorBrush(Color.FromRgb(0x7F, 0x1F, 0x1F)), new SolidColorBrush(Color.FromRgb(0x9E, 0x28, 0x28))),
+            PlayoutItemType.Advertisement => (new SolidColorBrush(Color.FromRgb(0x7F, 0x1F, 0x1F)), new SolidColorBrush(Color.FromRgb(0x9E, 0x28, 0x28))),
             PlayoutItemType.Jingle => (new SolidColorBrush(Color.FromRgb(0x7F, 0x3A, 0x00)), new SolidColorBrush(Color.FromRgb(0x9E, 0x4A, 0x00))),
             PlayoutItemType.Sweeper => (new SolidColorBrush(Color.FromRgb(0x5E, 0x17, 0x5E)), new SolidColorBrush(Color.FromRgb(0x7B, 0x1E, 0x7B))),
-            PlayoutItemType.Stream or PlayoutItemType.Satellite => (new SolidColorBrush(Color.FromRgb(0x0D, 0x3A, 0x5C)), new SolidColorBrush(Color.FromRgb(0x12, 0x4C, 0x7A))),
+            PlayoutItemType.UrlStream or PlayoutItemType.LiveInput => (new SolidColorBrush(Color.FromRgb(0x0D, 0x3A, 0x5C)), new SolidColorBrush(Color.FromRgb(0x12, 0x4C, 0x7A))),
             _ => (new SolidColorBrush(Color.FromRgb(0x1A, 0x4A, 0x1A)), new SolidColorBrush(Color.FromRgb(0x22, 0x60, 0x22)))
         };
     }
 
     private static string GetDefaultTags(PlayoutItemType type) => type switch
     {
-        PlayoutItemType.Comercial => "COMMERCIAL",
+        PlayoutItemType.Advertisement => "COMMERCIAL",
         PlayoutItemType.Jingle => "JINGLE",
         PlayoutItemType.Sweeper => "SWEEPER",
-        PlayoutItemType.Cartucho => "VOICE",
-        PlayoutItemType.Programatge => "NEWS",
-        PlayoutItemType.Stream => "STREAM",
-        PlayoutItemType.Satellite => "SATELLITE",
+        PlayoutItemType.Voice => "VOICE",
+        PlayoutItemType.News => "NEWS",
+        PlayoutItemType.UrlStream => "STREAM",
+        PlayoutItemType.LiveInput => "SATELLITE",
         _ => "MUSIC"
     };
 }

@@ -142,7 +142,7 @@ public sealed class UpdateNotifierViewModel : BaseViewModel
         // Si justo ahora está sonando algo no cortamos la emisión a traición.
         if (_isOnAir())
         {
-            var confirm = new ConfirmCloseDialog(L("str_upd_onair_title"), L("str_upd_onair_sub"), isDanger: true, accentText: L("str_upd_onair_confirm"))
+            var confirm = new ConfirmCloseDialog(L("str_upd_onair_title"), L("str_upd_onair_sub"), isWarning: true, confirmText: L("str_upd_onair_confirm"))
             {
                 Owner = System.Windows.Application.Current.MainWindow
             };

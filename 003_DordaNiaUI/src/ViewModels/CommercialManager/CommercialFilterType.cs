@@ -1,6 +1,3 @@
-using DordaNia.Core.Models;
-using DordaNia.Data.Models;
-
 namespace DordaNia.UI.ViewModels.CommercialManager;
 
 /// <summary>

@@ -165,7 +165,7 @@ public sealed class EncoderServerViewModel : BaseViewModel
     /// <summary>
     /// Only Icecast and Shoutcast show the mount field.
     /// </summary>
-    public bool ShowMount => _server.Type is EncoderType.Icecast or EncoderType.Shoutcast;
+    public bool ShowMount => _server.Type is EncoderType.Icecast or EncoderType.Shoutcast1;
 
     public EncoderServerViewModel(EncoderServer s) => _server = s;
 }

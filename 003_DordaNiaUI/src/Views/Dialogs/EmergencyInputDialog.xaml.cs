@@ -1,6 +1,5 @@
 using System.IO;
 using System.Windows;
-using DordaNia.UI.Helpers;
 
 namespace DordaNia.UI.Views.Dialogs;
 
