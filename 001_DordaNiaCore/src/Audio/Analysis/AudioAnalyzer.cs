@@ -165,7 +165,7 @@ public static class AudioAnalyzer
     // --- BS.1770 internals ---
 
     /// <summary>
-    /// Mean square averaged across channels for one loudness block.
+    /// Mean square summed across channels for one loudness block.
     /// </summary>
     private static double BlockEnergy(float[] samples, int channels)
     {
@@ -184,7 +184,7 @@ public static class AudioAnalyzer
             total += sum / frames;
         }
         // Every channel is weighted 1.0. There are no surround channel weights.
-        return total / channels;
+        return total;
     }
 
     /// <summary>ITU-R BS.1770-4 two-stage gating on block energies.</summary>

@@ -140,11 +140,10 @@ public static class LufsAnalyzer
                 float s = samples[i * channels + ch];
                 chEnergy += (double)s * s;
             }
-            // Each channel's mean square carries equal weight, and the result is averaged over
-            // channels.
+            // Each channel's mean square carries weight 1.0 and the channels are summed (BS.1770).
             energy += chEnergy / frames;
         }
-        return energy / channels;
+        return energy;
     }
 
     // K-weighting: high-shelf pre-filter + high-pass (RLB) per EBU R128
