@@ -24,7 +24,7 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
 
             // Commercials come from a separate repository and skip the category, supported-file
             // and new-only filters, returning early.
-            if (_libType == "Commercial")
+            if (_libType == "Advertisement")
             {
                 var ads = await _adRepo.GetAllAsync();
                 if (!string.IsNullOrWhiteSpace(search))
@@ -70,7 +70,7 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
 
                 // An unrecognised library type leaves typeFilter null, so all tracks are kept.
                 if (typeFilter.HasValue)
-                    tracks = tracks.Where(t => t.Type == typeFilter.Value).ToList();
+                    tracks = tracks.Where(t => t.Category?.Type == typeFilter.Value).ToList();
             }
             else
             {
@@ -86,7 +86,7 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
             // Post-load search filter.
             if (!string.IsNullOrWhiteSpace(search))
                 tracks = tracks.Where(t =>
-                    (t.Name?.Contains(search, StringComparison.OrdinalIgnoreCase) ?? false) ||
+                    (t.Title?.Contains(search, StringComparison.OrdinalIgnoreCase) ?? false) ||
                     (t.Artist?.Contains(search, StringComparison.OrdinalIgnoreCase) ?? false) ||
                     (t.Album?.Contains(search, StringComparison.OrdinalIgnoreCase) ?? false)).ToList();
 
