@@ -499,7 +499,7 @@ public sealed class StreamingService : IDisposable
         string cred      = Convert.ToBase64String(Encoding.UTF8.GetBytes("admin:" + srv.Password));
         string url       = $"http://{srv.Host}:{srv.Port}/admin/metadata" +
                            $"?mount={Uri.EscapeDataString(mount)}" +
-                           $"&mode=updinfo" +
+                           $"&mode=updinfo&charset=UTF-8" +
                            $"&song={Uri.EscapeDataString(song)}";
 
         using var req = new HttpRequestMessage(HttpMethod.Get, url);
