@@ -20,7 +20,7 @@ public partial class LicenseWindow
 
     private void ContinueButton_Click(object sender, System.Windows.RoutedEventArgs e)
     {
-        // Trial path — user proceeds without a license key.
+        // Enabled only while IsValid (the installed licence, trial or paid, is in force).
         LicenseActivated = true;
         Close();
     }
