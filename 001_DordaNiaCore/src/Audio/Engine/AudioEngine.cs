@@ -169,6 +169,7 @@ public sealed class AudioEngine : IAudioEngine
     // fatal for the calling thread.
     public void Play()
     {
+        _started = _waveOut is not null;
         try { _waveOut?.Play(); }
         catch { /* error de dispositivo: el motor quedará detenido */ }
     }
@@ -183,6 +184,7 @@ public sealed class AudioEngine : IAudioEngine
     }
 
     private bool _naturallyEnded;
+    private bool _started;
 
     private void OnPlaybackStopped(object? sender, StoppedEventArgs e)
     {
@@ -203,9 +205,9 @@ public sealed class AudioEngine : IAudioEngine
             // notification covers that case.
             waveOut.PlaybackStopped -= OnPlaybackStopped;
 
-            // Item changed/cleared before the device reported a stop → notify as if
+            // Item played, then changed/cleared before the device reported a stop → notify as if
             // it had ended, so listeners are not left waiting for a notification.
-            if (_currentItem is not null && !_naturallyEnded)
+            if (_currentItem is not null && _started && !_naturallyEnded)
                 TrackEnded?.Invoke(this, new TrackEndedEventArgs(_currentItem));
 
             try { waveOut.Stop(); } catch { /* dispositivo ya caído */ }
@@ -219,6 +221,7 @@ public sealed class AudioEngine : IAudioEngine
         _vstProvider = null;
         _currentItem = null;
         _naturallyEnded = false;
+        _started = false;
     }
 
     public void Dispose()

@@ -947,6 +947,9 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
         {
             _stopAfterCurrent = false;
             _isRunning = false;
+            // Start then plays the preloaded next item from the standby engine.
+            if (_standbyReady && ReferenceEquals(_standbyItem, PeekNext()))
+                _useA = !_useA;
         }
         else if (fromActive && !_crossfading && PeekNext() == null && ReferenceEquals(e.Item, _nowPlaying))
         {
