@@ -84,7 +84,7 @@ public sealed partial class MainViewModel
         _ = LoadLibraryCategoriesAsync();
         ReloadLibraryTracks();
         _ = RefreshLibraryAsync();
-        RefreshPlaylistOverviewAsync();
+        _ = RefreshPlaylistOverviewAsync();
     }
 
     // ── Comandos ──────────────────────────────────────────────────────────────
