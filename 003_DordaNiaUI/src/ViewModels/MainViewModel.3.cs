@@ -80,6 +80,7 @@ public sealed partial class MainViewModel
 
         _displayTimer.Tick += (_, _) => UpdateDisplay();
         _displayTimer.Start();
+        StartAutomation();
 
         _ = LoadLibraryCategoriesAsync();
         ReloadLibraryTracks();
@@ -254,6 +255,10 @@ public sealed partial class MainViewModel
         });
         if (item.Type == PlayoutItemType.Track && item.TrackId is > 0)
             _ = _trackRepo.RecordPlayAsync(item.TrackId.Value, DateTime.UtcNow);
+        if (item.AdvertisementId is { } adId)
+            _ = _adRepo.IncrementPlayAsync(adId);
+        _ = PlayIntroSweeperAsync(item);
+        _ = UpdateEncoderMetadataAsync(item);
         if (IsAutoDjMode) _ = AutoDjFillQueueAsync();
     }
 
@@ -627,6 +632,7 @@ public sealed partial class MainViewModel
     public void Dispose()
     {
         _displayTimer.Stop();
+        DisposeAutomation();
         WaveformEditorViewModel.TrackCuePointsSaved -= _playout.UpdateItemCuePoints;
         WaveformEditorViewModel.TrackIntroSaved -= _playout.UpdateItemIntro;
         WaveformEditorViewModel.TrackEchoTailSaved -= _playout.UpdateItemEchoTail;
