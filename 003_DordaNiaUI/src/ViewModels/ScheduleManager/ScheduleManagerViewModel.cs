@@ -271,9 +271,6 @@ public class ScheduleManagerViewModel : BaseViewModel
     private async Task DeleteRotationAsync()
     {
         if (SelectedRotation is not { } sel) return;
-        // Una franja que la usa impide borrarla (clave foránea): se avisa en vez del error de SQLite.
-        if ((await _blockRepo.GetAllAsync()).Any(b => b.RotationId == sel.Id))
-        { Status = "La rotación está asignada a alguna franja: quítala de ellas antes de eliminarla."; return; }
         if (!Confirm($"¿Eliminar la rotación «{sel.Name}»?")) return;
         await _rotRepo.DeleteAsync(sel.Id);
         await LoadRotationsAsync(null);
