@@ -42,6 +42,7 @@ public sealed class ConfigViewModel : BaseViewModel
         set { if (SetProperty(ref _selectedOutputDevice, value) && value != null) _config.OutputDevice = value.Index; }
     }
 
+    public bool Use12HourClock { get => _config.Use12HourClock; set => _config.Use12HourClock = value; }
     public string VstPluginPath => _config.VstPluginPath;
     public string VstStatus { get => _vstStatus; private set => SetProperty(ref _vstStatus, value); }
     public string DbStatus { get => _dbStatus; private set => SetProperty(ref _dbStatus, value); }
@@ -144,6 +145,7 @@ public sealed class ConfigViewModel : BaseViewModel
         try
         {
             _config.Save();
+            Services.TimeFormat.Use12H = _config.Use12HourClock;
             StatusMessage = "Configuración guardada";
         }
         catch (Exception ex) { StatusMessage = "Error: " + ex.Message; }
