@@ -247,12 +247,7 @@ public sealed partial class MainViewModel
         WriteMetadataFile(item);
         _playedToday[LibraryItemViewModel.KeyOf(item)] = DateTime.Now;
 
-        _ = _playLogRepo.LogAsync(new TrackPlayLog
-        {
-            Title = item.Title, Artist = item.Artist, ItemType = item.Type.ToString(),
-            DurationSec = (int)item.Duration.TotalSeconds, PlayedAt = DateTime.UtcNow,
-            CategoryName = LibraryCategories.FirstOrDefault(c => c.Id == item.CategoryId)?.Name ?? ""
-        });
+        _ = LogPlayAsync(item);
         if (item.Type == PlayoutItemType.Track && item.TrackId is > 0)
             _ = _trackRepo.RecordPlayAsync(item.TrackId.Value, DateTime.UtcNow);
         if (item.AdvertisementId is { } adId)
@@ -260,6 +255,17 @@ public sealed partial class MainViewModel
         _ = PlayIntroSweeperAsync(item);
         _ = UpdateEncoderMetadataAsync(item);
         if (IsAutoDjMode) _ = AutoDjFillQueueAsync();
+    }
+
+    private async Task LogPlayAsync(PlayoutItem item)
+    {
+        var category = item.CategoryId is { } id ? await _catRepo.GetByIdAsync(id) : null;
+        await _playLogRepo.LogAsync(new TrackPlayLog
+        {
+            Title = item.Title, Artist = item.Artist, ItemType = item.Type.ToString(),
+            DurationSec = (int)item.Duration.TotalSeconds, PlayedAt = DateTime.UtcNow,
+            CategoryName = category?.Name ?? ""
+        });
     }
 
     private void SetRunningStatus()
