@@ -175,7 +175,9 @@ public sealed class AudioEngine : IAudioEngine
     }
 
     public void Pause() => _waveOut?.Pause();
-    public void Stop() => _waveOut?.Stop();
+    // Takes the release lock, so a Load or Dispose on another thread cannot dispose the output mid-Stop.
+    public void Stop() { lock (_releaseLock) _waveOut?.Stop(); }
+    private readonly object _releaseLock = new();
 
     public void Seek(TimeSpan position)
     {
@@ -210,8 +212,11 @@ public sealed class AudioEngine : IAudioEngine
             if (_currentItem is not null && _started && !_naturallyEnded)
                 TrackEnded?.Invoke(this, new TrackEndedEventArgs(_currentItem));
 
-            try { waveOut.Stop(); } catch { /* dispositivo ya caído */ }
-            try { waveOut.Dispose(); } catch { /* fallo nativo al liberar: seguir */ }
+            lock (_releaseLock)
+            {
+                try { waveOut.Stop(); } catch { /* dispositivo ya caído */ }
+                try { waveOut.Dispose(); } catch { /* fallo nativo al liberar: seguir */ }
+            }
         }
         var fileReader = Interlocked.Exchange(ref _fileReader, null);
         try { fileReader?.Dispose(); } catch { /* reader ya invalidado */ }
