@@ -200,7 +200,7 @@ public class PlayoutQueueTests : PlayoutTestBase
     [Fact]
     public async Task Queue_edits_after_the_next_item_was_preloaded_decide_what_plays()
     {
-        PlayoutItem a = Item("a", 1, 1), b = Item("b", 1, 2), c = Item("c", 1, 2), d = Item("d", 1, 3), e = Item("e", 1, 4);
+        PlayoutItem a = Item("a", 3, 1), b = Item("b", 1, 2), c = Item("c", 1, 2), d = Item("d", 1, 3), e = Item("e", 1, 4);
         Engine.EnqueueRange([a, b, c, d]);
         Engine.Start();
         await Until(() => OnAir.Length == 1);
@@ -272,7 +272,7 @@ public class PlayoutTransportTests : PlayoutTestBase
     [Fact]
     public async Task PlayIntroOverlay_plays_only_over_the_item_on_air_and_ducks_it()
     {
-        PlayoutItem a = Item("a", 2), sweeper = Item("sweeper", 1);
+        PlayoutItem a = Item("a", 4), sweeper = Item("sweeper", 1);
         Engine.Enqueue(a);
         Engine.Start();
         await Until(() => OnAir.Length == 1);
