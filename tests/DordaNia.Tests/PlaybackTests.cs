@@ -272,7 +272,7 @@ public class PlayoutTransportTests : PlayoutTestBase
     [Fact]
     public async Task PlayIntroOverlay_plays_only_over_the_item_on_air_and_ducks_it()
     {
-        PlayoutItem a = Item("a", 4), sweeper = Item("sweeper", 1);
+        PlayoutItem a = Item("a", 6), sweeper = Item("sweeper", 3);
         Engine.Enqueue(a);
         Engine.Start();
         await Until(() => OnAir.Length == 1);
