@@ -56,7 +56,12 @@ public sealed partial class MainViewModel
         if (_config.VstPluginPath.Length > 0)
             AddLog(VstPluginHost.LoadPlugin(_config.VstPluginPath), LogLevel.Info);
 
-        _playout.ItemCompleted += (_, item) => OnTrackCompleted(item);
+        _playout.ItemCompleted += (_, item) =>
+        {
+            OnTrackCompleted(item);
+            // Un elemento que no cargó sale de la cola sin NowPlaying; el motor también apaga "detener tras la actual".
+            Application.Current.Dispatcher.InvokeAsync(() => { SyncQueue(); OnPropertyChanged(nameof(StopAfterCurrent)); });
+        };
         _playout.NowPlayingChanged += (_, item) => Application.Current.Dispatcher.InvokeAsync(() => OnNowPlaying(item));
         _playout.LevelChanged += (_, e) => { _levelLeftDb = e.LeftDb; _levelRightDb = e.RightDb; };
         _playout.Diagnostic += msg => Application.Current.Dispatcher.InvokeAsync(() => AddLog(msg, LogLevel.Info));
@@ -66,7 +71,12 @@ public sealed partial class MainViewModel
 
         Updater = new UpdateNotifierViewModel(() => _playout.IsRunning);
 
-        StartCommand = new RelayCommand(() => { ResumeFromPause(); _playout.Start(); SetRunningStatus(); });
+        StartCommand = new RelayCommand(() =>
+        {
+            // Start con algo en el aire volvería a abrir la cola sobre el motor activo.
+            if (_playout.IsRunning && !_playout.IsPaused && _playout.NowPlaying != null) return;
+            ResumeFromPause(); _playout.Start(); SetRunningStatus();
+        });
         StopCommand = new RelayCommand(() => { _playout.Stop(); SyncQueue(); });
         StopWithFadeCommand = new RelayCommand(async () => { await _playout.StopWithFadeAsync(); SyncQueue(); });
         PauseCommand = new RelayCommand(TogglePause);
@@ -128,6 +138,7 @@ public sealed partial class MainViewModel
 
     private void RemoveFromQueue(QueueItemViewModel? row)
     {
+        SyncQueue(); // el motor pudo sacar ya la cabeza de su cola
         int index = row == null ? -1 : Queue.IndexOf(row);
         if (index < 0) return;
         _playout.RemoveAt(index);
@@ -151,6 +162,7 @@ public sealed partial class MainViewModel
     /// </summary>
     private void RemovePostBlockJingle(int blockCount)
     {
+        SyncQueue();
         if (blockCount < Queue.Count && Queue[blockCount].Item.Type == PlayoutItemType.Jingle)
         {
             _playout.RemoveAt(blockCount);
@@ -236,6 +248,7 @@ public sealed partial class MainViewModel
         var row = new QueueItemViewModel(item);
         _trackDuration = TimeSpan.FromSeconds(PlayLength(item));
         _totalPausedTime = TimeSpan.Zero;
+        _pausedAt = null; // saltar o arrancar un bloque rompe la pausa del motor
         NowPlayingArtist = item.Artist;
         NowPlayingTitle = item.Title;
         NowPlayingTags = row.Tags;
@@ -246,6 +259,8 @@ public sealed partial class MainViewModel
         AddLog($"▶ {item.Artist}{(item.Artist.Length > 0 ? " – " : "")}{item.Title}", LogLevel.Info);
         WriteMetadataFile(item);
         _playedToday[LibraryItemViewModel.KeyOf(item)] = DateTime.Now;
+        if (item.Type == PlayoutItemType.Track && item.PlaylistId == null)
+            _autoDjHistory.Add((item.TrackId ?? 0, item.Artist, item.Title, DateTime.Now));
 
         _ = LogPlayAsync(item);
         if (item.Type == PlayoutItemType.Track && item.TrackId is > 0)
@@ -495,7 +510,7 @@ public sealed partial class MainViewModel
         if (IsAutoDjMode) { IsAutoDjMode = false; AddLog("AutoDJ desactivado", LogLevel.Info); return; }
         var dialog = new AutoDjOptionsDialog { Owner = Application.Current.MainWindow };
         dialog.ShowDialog();
-        if (dialog.Result == AutoDjDialogResult.Cancelled) return;
+        if (dialog.Result == AutoDjDialogResult.Cancelled) { OnPropertyChanged(nameof(IsAutoDjMode)); return; }
         _autoDjWithCommercials = dialog.Result == AutoDjDialogResult.WithCommercials;
         IsAutoDjMode = true;
         AddLog(_autoDjWithCommercials ? "AutoDJ activado (con comerciales)" : "AutoDJ activado (sin comerciales)", LogLevel.Info);

@@ -44,10 +44,21 @@ public sealed partial class MainViewModel
             MasterRight = r * 100;
         };
         OpenEmergencyCommand = new RelayCommand(OpenEmergency);
-        PlayCartCommand = new RelayCommand<CartwallButtonViewModel>(b => { if (b != null) PlayCartInMix(b); });
+        PlayCartCommand = new RelayCommand<CartwallButtonViewModel>(b =>
+        {
+            if (b == null) return;
+            b.IsPlaying = !b.IsPlaying; // el clic ya cambió el botón: el valor final debe notificarse
+            try { PlayCartInMix(b); }
+            catch (Exception ex) { AddLog($"Cartwall «{b.Label}»: {ex.Message}", LogLevel.Error); }
+            b.IsPlaying = _mixChannels.Any(c => c.Item3 == b);
+        });
         AddCartCategoryCommand = new RelayCommand(async () => await AddCartCategoryAsync());
         AddCartFilesCommand = new RelayCommand(async () => await AddCartFilesAsync());
-        ConnectEncoderCommand = new RelayCommand(async () => await ConnectEncodersAsync(), () => _streams.Count == 0);
+        ConnectEncoderCommand = new RelayCommand(async () =>
+        {
+            try { await ConnectEncodersAsync(); }
+            catch (Exception ex) { AddLog($"Encoder: {ex.Message}", LogLevel.Error); DisconnectEncoders(); }
+        }, () => _streams.Count == 0);
         DisconnectEncoderCommand = new RelayCommand(DisconnectEncoders, () => _streams.Count > 0);
         _ = LoadCartwallAsync();
         if (_config.EncoderServers.Any(s => s.IsEnabled && s.AutoConnect)) _ = ConnectEncodersAsync(autoOnly: true);
@@ -74,6 +85,7 @@ public sealed partial class MainViewModel
         if (key == _lastMinuteKey) return;
         bool newHour = _lastMinuteKey.Length > 0 && _lastMinuteKey[..2] != key[..2];
         _lastMinuteKey = key;
+        if (newHour && key[..2] == "00") _playedToday.Clear();
         try
         {
             if (newHour)
@@ -228,9 +240,13 @@ public sealed partial class MainViewModel
 
     private async Task LoadCartButtonsAsync()
     {
+        var category = SelectedCartCategory;
+        if (category == null) { CartButtons.Clear(); return; }
+        var slots = await _cartRepo.GetSlotsByCategoryAsync(category.Id);
+        // Una carga de una categoría elegida antes que termine tarde no pisa la actual.
+        if (category != SelectedCartCategory) return;
         CartButtons.Clear();
-        if (SelectedCartCategory == null) return;
-        foreach (var slot in (await _cartRepo.GetSlotsByCategoryAsync(SelectedCartCategory.Id)).OrderBy(s => s.Position))
+        foreach (var slot in slots.OrderBy(s => s.Position))
             CartButtons.Add(new CartwallButtonViewModel(slot));
     }
 
