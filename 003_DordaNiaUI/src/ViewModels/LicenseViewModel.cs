@@ -66,7 +66,8 @@ public sealed class LicenseViewModel : BaseViewModel
             Show(await TrialService.RequestAsync(Station.Trim(), Email.Trim(), Phone.Trim(),
                 UpdateService.CurrentVersion.ToString()));
         }
-        catch (TrialRequestException ex) { StatusMessage = ex.Message; }
+        // Other failures (writing or importing the received licence) would otherwise end the program.
+        catch (Exception ex) { StatusMessage = ex.Message; }
         finally { IsBusy = false; CommandManager.InvalidateRequerySuggested(); }
     }
 }

@@ -95,7 +95,7 @@ public class ScheduleManagerViewModel : BaseViewModel
         {
             _selectedSlot = value; OnPropertyChanged();
             var b = value?.GetBlock() ?? new ScheduleBlock { StartTime = new TimeOnly(8, 0), EndTime = new TimeOnly(9, 0) };
-            SlotName = b.Name; SlotStart = b.StartTime.ToString("HH:mm"); SlotEnd = b.EndTime.ToString("HH:mm");
+            SlotName = b.Name; SlotStart = b.StartTime.ToString("HH:mm", CultureInfo.InvariantCulture); SlotEnd = b.EndTime.ToString("HH:mm", CultureInfo.InvariantCulture);
             SlotType = b.Type; SlotRotation = RotationPicker.FirstOrDefault(r => r.Id == b.RotationId);
             SlotPriority = b.Priority; SlotActive = b.IsActive;
         }
