@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Input;
@@ -81,7 +82,7 @@ public sealed partial class MainViewModel
 
     private async Task OnMinuteTickAsync(DateTime now)
     {
-        string key = now.ToString("HH:mm");
+        string key = now.ToString("HH:mm", CultureInfo.InvariantCulture);
         if (key == _lastMinuteKey) return;
         bool newHour = _lastMinuteKey.Length > 0 && _lastMinuteKey[..2] != key[..2];
         _lastMinuteKey = key;
@@ -110,7 +111,7 @@ public sealed partial class MainViewModel
         using var doc = JsonDocument.Parse(block.ScheduledTimes);
         return doc.RootElement.GetArrayLength() > 0
             ? BlockFiresAt(doc.RootElement, key)
-            : block.StartTime.ToString("HH:mm") == key;
+            : block.StartTime.ToString("HH:mm", CultureInfo.InvariantCulture) == key;
     }
 
     private async Task<PlayoutItem?> BumperAsync(int? trackId)
@@ -147,10 +148,10 @@ public sealed partial class MainViewModel
     private static bool PlaylistIsDue(Playlist p, DateTime now, string key)
     {
         if (!p.IsActive || p.ScheduleMode == PlaylistScheduleMode.Normal) return false;
-        if (p.LastFiredAt is { } last && last.ToString("yyyy-MM-dd HH:mm") == now.ToString("yyyy-MM-dd HH:mm")) return false;
+        if (p.LastFiredAt is { } last && last.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) == now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture)) return false;
         return p.ScheduleMode == PlaylistScheduleMode.OneTime
-            ? p.ScheduledAt is { } at && at.ToLocalTime().ToString("yyyy-MM-dd HH:mm") == now.ToString("yyyy-MM-dd HH:mm")
-            : (p.Days & DayFlag(now)) != 0 && p.StartTime.ToString("HH:mm") == key;
+            ? p.ScheduledAt is { } at && at.ToLocalTime().ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) == now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture)
+            : (p.Days & DayFlag(now)) != 0 && p.StartTime.ToString("HH:mm", CultureInfo.InvariantCulture) == key;
     }
 
     /// <summary>

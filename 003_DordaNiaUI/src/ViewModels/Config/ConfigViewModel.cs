@@ -8,7 +8,6 @@ using DordaNia.Core.Audio.DSP;
 using DordaNia.Core.Models;
 using DordaNia.Data;
 using DordaNia.Data.Repositories;
-using DordaNia.UI.Views;
 
 namespace DordaNia.UI.ViewModels.Config;
 
@@ -54,7 +53,6 @@ public sealed class ConfigViewModel : BaseViewModel
     public ICommand RemoveStreamUrlCommand { get; }
     public ICommand LoadVstCommand { get; }
     public ICommand UnloadVstCommand { get; }
-    public ICommand OpenVstEditorCommand { get; }
     public ICommand SaveCommand { get; }
 
     public ConfigViewModel()
@@ -111,8 +109,6 @@ public sealed class ConfigViewModel : BaseViewModel
             OnPropertyChanged(nameof(VstPluginPath));
             VstStatus = "Sin plugin";
         });
-        OpenVstEditorCommand = new RelayCommand(() => new VstEditorWindow(VstPluginHost.Current!).Show(),
-                                                () => VstPluginHost.Current?.IsLoaded == true);
         SaveCommand = new RelayCommand(Save);
 
         _ = LoadDbStatusAsync();
