@@ -262,19 +262,20 @@ public sealed partial class MainViewModel
         if (item.Type == PlayoutItemType.Track && item.PlaylistId == null)
             _autoDjHistory.Add((item.TrackId ?? 0, item.Artist, item.Title, DateTime.Now));
 
-        _ = LogPlayAsync(item);
+        _ = OnAirAsync(item);
         if (item.Type == PlayoutItemType.Track && item.TrackId is > 0)
             _ = _trackRepo.RecordPlayAsync(item.TrackId.Value, DateTime.UtcNow);
         if (item.AdvertisementId is { } adId)
             _ = _adRepo.IncrementPlayAsync(adId);
-        _ = PlayIntroSweeperAsync(item);
         _ = UpdateEncoderMetadataAsync(item);
         if (IsAutoDjMode) _ = AutoDjFillQueueAsync();
     }
 
-    private async Task LogPlayAsync(PlayoutItem item)
+    /// <summary>Con la categoría del elemento leída una vez: el sweeper sobre la intro y la fila del historial.</summary>
+    private async Task OnAirAsync(PlayoutItem item)
     {
         var category = item.CategoryId is { } id ? await _catRepo.GetByIdAsync(id) : null;
+        await PlayIntroSweeperAsync(item, category);
         await _playLogRepo.LogAsync(new TrackPlayLog
         {
             Title = item.Title, Artist = item.Artist, ItemType = item.Type.ToString(),

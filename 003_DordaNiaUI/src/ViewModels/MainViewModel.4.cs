@@ -186,11 +186,10 @@ public sealed partial class MainViewModel
     // ── Sweeper sobre la intro ────────────────────────────────────────────────
 
     /// <summary>Cada IntroSweeperEvery-ésima pista de una categoría con el sweeper activo lleva uno encima de la intro.</summary>
-    private async Task PlayIntroSweeperAsync(PlayoutItem item)
+    private async Task PlayIntroSweeperAsync(PlayoutItem item, Category? category)
     {
         if (item.Type != PlayoutItemType.Track || item.CategoryId is not { } catId) return;
         if ((item.QueueSweeperOverride ?? item.SweeperMode) == IntroSweeperMode.None) return;
-        var category = await _catRepo.GetByIdAsync(catId);
         if (category is not { IntroSweeperEnabled: true, IntroSweeperCategoryId: { } sweeperCat }) return;
         int count = _introSweeperCounts[catId] = _introSweeperCounts.GetValueOrDefault(catId) + 1;
         if (count % Math.Max(1, category.IntroSweeperEvery) != 0) return;
