@@ -246,6 +246,22 @@ public class PlayoutTransportTests : PlayoutTestBase
     }
 
     [Fact]
+    public async Task A_pause_longer_than_five_seconds_does_not_cut_the_song_when_resumed()
+    {
+        PlayoutItem a = Item("a", 2), b = Item("b", 1);
+        Engine.EnqueueRange([a, b]);
+        Engine.Start();
+        await Until(() => OnAir.Length == 1);
+        Engine.Pause();
+        await Task.Delay(7500);
+        Engine.Start();
+        await Task.Delay(1000);                  // a has about 2 s left
+        Assert.Equal([a], OnAir);
+        await Until(() => Done.Length == 2);
+        Assert.Equal([a, b], OnAir);
+    }
+
+    [Fact]
     public async Task Stop_and_StopWithFadeAsync_end_playout()
     {
         PlayoutItem a = Item("a", 2), b = Item("b", 2);

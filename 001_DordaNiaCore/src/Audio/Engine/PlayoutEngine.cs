@@ -39,6 +39,13 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
     private bool _stopAfterCurrent;
     private bool _isPaused;
     /// <summary>
+    /// When the pause began, and the time the item in _pausedItem has spent paused: the watchdog
+    /// leaves that time out.
+    /// </summary>
+    private DateTime _pausedAt;
+    private PlayoutItem? _pausedItem;
+    private TimeSpan _pausedTime;
+    /// <summary>
     /// Replaced, never reused, after every Cancel. A token handed to an earlier fade stays
     /// cancelled while new fades get a fresh one.
     /// </summary>
@@ -314,6 +321,7 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
         EndIntroOverlay();
         ActiveEngine.Pause();
         _isPaused = true;
+        _pausedAt = DateTime.Now;
     }
 
     /// <summary>
@@ -351,6 +359,8 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
         if (_isPaused)
         {
             _isPaused = false;
+            if (_pausedItem != _nowPlaying) { _pausedItem = _nowPlaying; _pausedTime = TimeSpan.Zero; }
+            _pausedTime += DateTime.Now - _pausedAt;
             ActiveEngine.Play();
             return;
         }
@@ -440,8 +450,9 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
         {
             var cap = cueOutTick > 0 ? cueOutTick : tick.Duration.TotalSeconds;
             // Five seconds of grace past the mix mark or duration, measured on wall-clock time
-            // since start. Pause time is not subtracted, but paused ticks return early.
-            if ((DateTime.Now - tick.StartedAt).TotalSeconds > cap + 5)
+            // since start less the time the item spent paused.
+            var paused = tick == _pausedItem ? _pausedTime : TimeSpan.Zero;
+            if ((DateTime.Now - tick.StartedAt - paused).TotalSeconds > cap + 5)
             {
                 Diag($"Watchdog: «{tick.Title}» superó su duración sin terminar — forzando avance (cola={_queue.Count})");
                 if (PeekNext() != null)
