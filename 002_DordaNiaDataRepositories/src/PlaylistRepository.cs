@@ -11,7 +11,7 @@ public class PlaylistRepository
     {
         using var ctx = Ctx();
         return await ctx.Playlists.AsNoTracking()
-            .Include(p => p.Items).ThenInclude(i => i.Track!)
+            .Include(p => p.Items).ThenInclude(i => i.Track!).ThenInclude(t => t.Category)
             .OrderBy(p => p.Name)
             .ToListAsync();
     }

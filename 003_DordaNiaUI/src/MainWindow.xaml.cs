@@ -48,7 +48,7 @@ public partial class MainWindow : MetroWindow
         new PlaybackHistoryWindow { Owner = this }.Show();
 
     private void Config_Click(object sender, RoutedEventArgs e) =>
-        new ConfigWindow { Owner = this }.ShowDialog();
+        new ConfigWindow(_vm.Updater) { Owner = this }.ShowDialog();
 
     private void VstEditor_Click(object sender, RoutedEventArgs e)
     {

@@ -259,7 +259,8 @@ public class DataTests : IDisposable
         pl.Name = "Morning 2";
         await repo.SaveAsync(pl, new[] { ts[1].Id });
         Assert.Equal("Morning 2", Assert.Single(await repo.GetHeadersAsync()).Name);
-        Assert.Equal("Two", Assert.Single((await repo.GetAllAsync())[0].Items).Track.Title);
+        var two = Assert.Single((await repo.GetAllAsync())[0].Items).Track;
+        Assert.Equal(("Two", "Pop"), (two.Title, two.Category.Name));   // a scheduled playlist item's type comes from it
 
         var fired = new DateTime(2025, 5, 1, 7, 15, 0);
         await repo.MarkFiredAsync(id, fired);

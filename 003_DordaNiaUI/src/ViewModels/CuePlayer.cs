@@ -76,15 +76,19 @@ public sealed class CuePlayer : BaseViewModel, IDisposable
         {
             _out = new WaveOutEvent();
             _out.Init(_reader);
+            _out.PlaybackStopped += (s, _) => { if (s == _out && !IsPlaying) Stop(); }; // fin del archivo
         }
         _out.Play();
         _timer.Start();
     }
 
+    /// <summary>■ y el fin del archivo vuelven al principio.</summary>
     private void Stop()
     {
         _out?.Stop();
         _timer.Stop();
+        if (_reader != null) _reader.Position = 0;
+        SetProperty(ref _position, 0, nameof(Position));
         OnPropertyChanged(nameof(IsPlaying));
     }
 

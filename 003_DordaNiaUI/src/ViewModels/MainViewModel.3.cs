@@ -54,7 +54,8 @@ public sealed partial class MainViewModel
     {
         _playout.DeviceNumber = _config.OutputDevice;
         if (_config.VstPluginPath.Length > 0)
-            AddLog(VstPluginHost.LoadPlugin(_config.VstPluginPath), LogLevel.Info);
+            try { AddLog(VstPluginHost.LoadPlugin(_config.VstPluginPath), LogLevel.Info); }
+            catch (Exception ex) { AddLog($"Plugin VST: {ex.Message}", LogLevel.Error); }
 
         _playout.ItemCompleted += (_, item) =>
         {
@@ -69,7 +70,7 @@ public sealed partial class MainViewModel
         WaveformEditorViewModel.TrackIntroSaved += _playout.UpdateItemIntro;
         WaveformEditorViewModel.TrackEchoTailSaved += _playout.UpdateItemEchoTail;
 
-        Updater = new UpdateNotifierViewModel(() => _playout.IsRunning);
+        Updater = new UpdateNotifierViewModel(() => IsRunning);
 
         StartCommand = new RelayCommand(() =>
         {
@@ -112,7 +113,8 @@ public sealed partial class MainViewModel
     public ICommand ToggleAutoDjCommand { get; }
     public ICommand EndEmergencyCommand { get; }
 
-    public bool IsRunning => _playout.IsRunning;
+    /// <summary>En el aire: el playout, una emergencia o un stream programado.</summary>
+    public bool IsRunning => _playout.IsRunning || IsEmergencyActive || _scheduledStream != null;
 
     public bool StopAfterCurrent
     {
@@ -286,8 +288,8 @@ public sealed partial class MainViewModel
 
     private void SetRunningStatus()
     {
-        EngineStatus = _playout.IsPaused ? "En pausa" : _playout.IsRunning ? "En el aire" : "Detenido";
-        StatusColor = _playout.IsPaused ? Brushes.Orange : _playout.IsRunning ? Brushes.Red : Brushes.Gray;
+        EngineStatus = _playout.IsPaused ? "En pausa" : IsRunning ? "En el aire" : "Detenido";
+        StatusColor = _playout.IsPaused ? Brushes.Orange : IsRunning ? Brushes.Red : Brushes.Gray;
         OnPropertyChanged(nameof(IsRunning));
     }
 
@@ -309,6 +311,7 @@ public sealed partial class MainViewModel
 
     private void UpdateDisplay()
     {
+        if (_playout.NowPlaying == null || !_playout.IsRunning || _playout.IsPaused) _levelLeftDb = _levelRightDb = -90;
         LevelLeft = Math.Clamp((_levelLeftDb + 60) / 60 * 100, 0, 100);
         LevelRight = Math.Clamp((_levelRightDb + 60) / 60 * 100, 0, 100);
         if (_playout.NowPlaying == null || !_playout.IsRunning) return;
@@ -452,18 +455,24 @@ public sealed partial class MainViewModel
                 Enqueue(PlayoutItem.FromAdvertisement(ad));
                 break;
             case Track t:
-                var item = PlayoutItem.FromTrack(t);
-                item.Type = t.Category?.Type switch
-                {
-                    CategoryType.Jingle => PlayoutItemType.Jingle,
-                    CategoryType.Sweeper => PlayoutItemType.Sweeper,
-                    CategoryType.Voice => PlayoutItemType.Voice,
-                    CategoryType.News => PlayoutItemType.News,
-                    _ => PlayoutItemType.Track
-                };
-                Enqueue(item);
+                Enqueue(ItemFromTrack(t));
                 break;
         }
+    }
+
+    /// <summary>El elemento de una pista, con el tipo que le da el de su categoría.</summary>
+    private static PlayoutItem ItemFromTrack(Track t)
+    {
+        var item = PlayoutItem.FromTrack(t);
+        item.Type = t.Category?.Type switch
+        {
+            CategoryType.Jingle => PlayoutItemType.Jingle,
+            CategoryType.Sweeper => PlayoutItemType.Sweeper,
+            CategoryType.Voice => PlayoutItemType.Voice,
+            CategoryType.News => PlayoutItemType.News,
+            _ => PlayoutItemType.Track
+        };
+        return item;
     }
 
     // ── Playlists ─────────────────────────────────────────────────────────────
@@ -489,7 +498,7 @@ public sealed partial class MainViewModel
         _activePlaylistName = playlist.Name;
         foreach (var pi in playlist.Items.OrderBy(i => i.Position))
         {
-            var item = PlayoutItem.FromTrack(pi.Track);
+            var item = ItemFromTrack(pi.Track);
             item.PlaylistId = playlist.Id;
             Enqueue(item);
         }
@@ -506,7 +515,7 @@ public sealed partial class MainViewModel
     private bool _isAutoDjMode;
     public bool IsAutoDjMode { get => _isAutoDjMode; private set => SetProperty(ref _isAutoDjMode, value); }
 
-    private void ToggleAutoDj()
+    private async void ToggleAutoDj()
     {
         if (IsAutoDjMode) { IsAutoDjMode = false; AddLog("AutoDJ desactivado", LogLevel.Info); return; }
         var dialog = new AutoDjOptionsDialog { Owner = Application.Current.MainWindow };
@@ -515,8 +524,8 @@ public sealed partial class MainViewModel
         _autoDjWithCommercials = dialog.Result == AutoDjDialogResult.WithCommercials;
         IsAutoDjMode = true;
         AddLog(_autoDjWithCommercials ? "AutoDJ activado (con comerciales)" : "AutoDJ activado (sin comerciales)", LogLevel.Info);
-        _ = AutoDjFillQueueAsync();
-        if (!_playout.IsRunning) { _playout.Start(); SetRunningStatus(); }
+        await AutoDjFillQueueAsync();
+        if (!IsRunning && Queue.Count > 0) { _playout.Start(); SetRunningStatus(); }
     }
 
     /// <summary>
@@ -542,7 +551,7 @@ public sealed partial class MainViewModel
                     var ids = await _catRepo.GetAllDescendantIdsAsync(catId);
                     var track = PickTrack(await _trackRepo.GetByCategoryIdsAsync(ids), rotation, recent);
                     if (track == null) continue;
-                    item = PlayoutItem.FromTrack(track);
+                    item = ItemFromTrack(track);
                 }
                 else if (el.FilePath.Length > 0 && File.Exists(el.FilePath))
                 {
@@ -587,6 +596,7 @@ public sealed partial class MainViewModel
 
     private void ShowEmergency(PlayoutItem item)
     {
+        EndScheduledStream(resume: false); // la emergencia manda
         IsEmergencyActive = true;
         NowPlayingArtist = item.Artist;
         NowPlayingTitle = item.Title;
@@ -606,20 +616,28 @@ public sealed partial class MainViewModel
         AddLog($"⚠ Emergencia: satélite «{name}» en el aire", LogLevel.Warning);
     }
 
-    /// <summary>Detiene el playout y retransmite la URL; si no conecta, la emergencia no se activa.</summary>
+    /// <summary>Retransmite la URL y, cuando conecta, detiene el playout; si no conecta, lo registra y el playout sigue como estaba.</summary>
+    private async Task<UrlStreamPlayer?> SwitchToStreamAsync(string name, string url)
+    {
+        var stream = new UrlStreamPlayer();
+        if (await stream.StartAsync(url))
+        {
+            _playout.Stop();
+            SyncQueue();
+            return stream;
+        }
+        stream.Dispose();
+        AddLog($"No se pudo conectar al stream «{name}»", LogLevel.Error);
+        return null;
+    }
+
     private async Task StartEmergencyStreamAsync(string name, string url)
     {
-        _playout.Stop();
-        SyncQueue();
+        if (await SwitchToStreamAsync(name, url) is not { } stream) return;
         _emergencyStream?.Dispose();
-        _emergencyStream = new UrlStreamPlayer();
-        if (await _emergencyStream.StartAsync(url))
-        {
-            ShowEmergency(PlayoutItem.FromStreamUrl(new StreamUrlEntry { Name = name, Url = url }));
-            AddLog($"⚠ Emergencia: stream «{name}» en el aire", LogLevel.Warning);
-        }
-        else
-            AddLog($"No se pudo conectar al stream de emergencia «{name}»", LogLevel.Error);
+        _emergencyStream = stream;
+        ShowEmergency(PlayoutItem.FromStreamUrl(new StreamUrlEntry { Name = name, Url = url }));
+        AddLog($"⚠ Emergencia: stream «{name}» en el aire", LogLevel.Warning);
     }
 
     private void EndEmergency()
@@ -661,6 +679,7 @@ public sealed partial class MainViewModel
         foreach (var (wave, reader, _) in _mixChannels) { wave.Dispose(); reader.Dispose(); }
         _mixChannels.Clear();
         _emergencyStream?.Dispose();
+        _scheduledStream?.Player.Dispose();
         _playout.Dispose();
         _http.Dispose();
         WriteMetadataFile(null);

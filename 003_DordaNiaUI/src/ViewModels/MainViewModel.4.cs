@@ -94,6 +94,12 @@ public sealed partial class MainViewModel
                 await _adRepo.ResetHourlyCountersAsync();
                 await _adRepo.ResetDailyCountersAsync();
             }
+            if (_scheduledStream?.EndTime == key) EndScheduledStream(resume: true);
+            if (IsEmergencyActive) return; // nada de lo programado arranca el playout sobre la emergencia
+            if (_scheduledStream == null)
+                foreach (var entry in AppConfig.Load().StreamUrls)
+                    if (StreamUrlIsDue(entry, now, key)) { await StartScheduledStreamAsync(entry); break; }
+            if (_scheduledStream != null) return; // ni sobre un stream programado
             if (!IsAutoDjMode || _autoDjWithCommercials)
                 foreach (var block in await _blockRepo.GetAllAsync())
                     if (block.IsActive && (block.Days & DayFlag(now)) != 0 && BlockIsDue(block, key))
@@ -162,7 +168,7 @@ public sealed partial class MainViewModel
     {
         var items = playlist.Items.OrderBy(i => i.Position).Select(i =>
         {
-            var it = PlayoutItem.FromTrack(i.Track);
+            var it = ItemFromTrack(i.Track);
             it.PlaylistId = playlist.Id;
             return it;
         }).ToList();
@@ -181,6 +187,41 @@ public sealed partial class MainViewModel
             Queue.Insert(i, new QueueItemViewModel(items[i]));
         }
         RefreshQueueEndTimes();
+    }
+
+    // ── URLs de stream programadas ────────────────────────────────────────────
+
+    /// <summary>El stream programado en el aire, su elemento, su hora de fin y si el playout sonaba antes.</summary>
+    private (UrlStreamPlayer Player, PlayoutItem Item, string EndTime, bool Resume)? _scheduledStream;
+
+    /// <summary>Activa, con StartTime en este minuto y, o su fecha (yyyy-MM-dd) hoy, o sin fecha el día de hoy marcado.</summary>
+    private static bool StreamUrlIsDue(StreamUrlEntry e, DateTime now, string key) =>
+        e.IsEnabled && e.StartTime == key && (e.Date.Length > 0
+            ? e.Date == now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
+            : new[] { e.Sunday, e.Monday, e.Tuesday, e.Wednesday, e.Thursday, e.Friday, e.Saturday }[(int)now.DayOfWeek]);
+
+    /// <summary>La URL entra en el aire en lugar del playout y se muestra como cualquier elemento.</summary>
+    private async Task StartScheduledStreamAsync(StreamUrlEntry entry)
+    {
+        bool resume = _playout.IsRunning;
+        if (await SwitchToStreamAsync(entry.Name, entry.Url) is not { } player) return;
+        var item = PlayoutItem.FromStreamUrl(entry);
+        item.StartedAt = DateTime.Now;
+        _scheduledStream = (player, item, entry.EndTime, resume);
+        ElapsedDisplay = "0:00"; CountdownDisplay = "-0:00"; EndsAtDisplay = ""; ProgressPercent = 0; IsLastTenSeconds = false;
+        OnNowPlaying(item);
+    }
+
+    /// <summary>El stream sale del aire como un elemento terminado; a su hora de fin el playout sigue con su cola si sonaba antes.</summary>
+    private void EndScheduledStream(bool resume)
+    {
+        if (_scheduledStream is not { } s) return;
+        _scheduledStream = null;
+        s.Player.Dispose();
+        s.Item.Status = PlayoutStatus.Played;
+        s.Item.ActualDuration = DateTime.Now - s.Item.StartedAt;
+        OnTrackCompleted(s.Item);
+        if (resume && s.Resume && !_playout.IsRunning) { _playout.Start(); SetRunningStatus(); }
     }
 
     // ── Sweeper sobre la intro ────────────────────────────────────────────────
@@ -285,7 +326,7 @@ public sealed partial class MainViewModel
     /// </summary>
     private async Task ConnectEncodersAsync(bool autoOnly = false)
     {
-        foreach (var server in _config.EncoderServers.Where(s => s.IsEnabled && (!autoOnly || s.AutoConnect)))
+        foreach (var server in AppConfig.Load().EncoderServers.Where(s => s.IsEnabled && (!autoOnly || s.AutoConnect)))
         {
             WaveFormat? format = null;
             if (server.AudioSource == AudioSourceType.Mix)

@@ -41,8 +41,8 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
             // Reproducción terminada — agregar al historial
             History.Insert(0, new QueueItemViewModel(item));
             AddLog($"✔ Fin: {item.Artist}{(item.Artist.Length > 0 ? " – " : "")}{item.Title}", LogLevel.Info);
-            // Registrar la emisión de avisos que no fueron cancelados ni perdidos.
-            if (item.AdvertisementId.HasValue && item.Status != PlayoutStatus.Cancelled && item.Status != PlayoutStatus.Missed)
+            // Registrar la emisión de avisos que no fueron cancelados, perdidos ni fallidos.
+            if (item.AdvertisementId.HasValue && item.Status is not (PlayoutStatus.Cancelled or PlayoutStatus.Missed or PlayoutStatus.Error))
             {
                 // CommercialBlockId is text. A value that does not parse as an integer is logged
                 // with a null block id rather than failing.
@@ -79,8 +79,8 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
             // AutoDJ: rellenar cola cuando baja del umbral
             if (IsAutoDjMode) _ = AutoDjFillQueueAsync();
 
-            // Engine detenido y sin emergencia activa → resetear UI
-            if (!_playout.IsRunning && !IsEmergencyActive)
+            // Nada en el aire (ni playout, ni emergencia, ni stream programado) → resetear UI
+            if (!IsRunning)
             {
                 EngineStatus = "Detenido";
                 StatusColor  = System.Windows.Media.Brushes.Gray;

@@ -1,5 +1,6 @@
 using System.Windows;
 using MahApps.Metro.Controls;
+using DordaNia.UI.ViewModels;
 using DordaNia.UI.ViewModels.Config;
 
 namespace DordaNia.UI.Views;
@@ -13,10 +14,10 @@ public partial class ConfigWindow : MetroWindow
     /// </summary>
     private bool _suppressPasswordSync;
 
-    public ConfigWindow()
+    public ConfigWindow(UpdateNotifierViewModel updater)
     {
         InitializeComponent();
-        _vm = new ConfigViewModel();
+        _vm = new ConfigViewModel(updater);
         DataContext = _vm;
 
         // PasswordBox cannot be data-bound, so it is refilled by hand whenever the selected server

@@ -21,6 +21,7 @@ public sealed class ConfigViewModel : BaseViewModel
     private string _vstStatus;
     private string _dbStatus = "";
     private string _statusMessage = "";
+    private string _updateStatus = "";
 
     public ObservableCollection<EncoderServerViewModel> Servers { get; }
     public ObservableCollection<StreamUrlViewModel> StreamUrls { get; }
@@ -46,6 +47,9 @@ public sealed class ConfigViewModel : BaseViewModel
     public string VstStatus { get => _vstStatus; private set => SetProperty(ref _vstStatus, value); }
     public string DbStatus { get => _dbStatus; private set => SetProperty(ref _dbStatus, value); }
     public string StatusMessage { get => _statusMessage; private set => SetProperty(ref _statusMessage, value); }
+    /// <summary>El aviso de actualizaciones de la ventana principal: versión instalada y búsqueda manual.</summary>
+    public UpdateNotifierViewModel Updater { get; }
+    public string UpdateStatus { get => _updateStatus; private set => SetProperty(ref _updateStatus, value); }
 
     public ICommand AddServerCommand { get; }
     public ICommand RemoveServerCommand { get; }
@@ -54,9 +58,12 @@ public sealed class ConfigViewModel : BaseViewModel
     public ICommand LoadVstCommand { get; }
     public ICommand UnloadVstCommand { get; }
     public ICommand SaveCommand { get; }
+    public ICommand CheckUpdatesCommand { get; }
 
-    public ConfigViewModel()
+    public ConfigViewModel(UpdateNotifierViewModel updater)
     {
+        Updater = updater;
+        CheckUpdatesCommand = new RelayCommand(async () => UpdateStatus = await updater.CheckAsync(manual: true) ?? "");
         Servers    = new(_config.EncoderServers.Select(s => new EncoderServerViewModel(s)));
         StreamUrls = new(_config.StreamUrls.Select(e => new StreamUrlViewModel(e)));
 
