@@ -5,6 +5,10 @@ using DordaNia.Core.Audio.Engine;
 using DordaNia.Core.Models;
 using NAudio.Wave;
 
+// One test class at a time: the real-time playback tests time the engine's thread-pool timer, which
+// the blocking waits of another class running beside them (StreamingTests) could hold up.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DordaNia.Tests;
 
 // On Linux the output device is stubs/winmm (libwinmm.dll.so next to the tests): silent, real-time paced.
