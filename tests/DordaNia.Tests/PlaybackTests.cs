@@ -266,6 +266,21 @@ public class PlayoutTransportTests : PlayoutTestBase
     }
 
     [Fact]
+    public async Task Restart_late_in_a_song_plays_it_again_to_its_mix_mark()
+    {
+        PlayoutItem a = Item("a", 8), b = Item("b", 1);
+        a.CueOut = 7.5f;
+        Engine.EnqueueRange([a, b]);
+        Engine.Start();
+        await Until(() => OnAir.Length == 1);
+        await Task.Delay(6000);
+        Engine.Restart();
+        var clock = Stopwatch.StartNew();
+        await Until(() => OnAir.Length == 2);
+        Assert.True(clock.Elapsed >= TimeSpan.FromSeconds(7), $"b after {clock.Elapsed}");
+    }
+
+    [Fact]
     public async Task Stop_and_StopWithFadeAsync_end_playout()
     {
         PlayoutItem a = Item("a", 2), b = Item("b", 2);

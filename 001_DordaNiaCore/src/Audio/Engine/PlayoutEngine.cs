@@ -39,8 +39,8 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
     private bool _stopAfterCurrent;
     private bool _isPaused;
     /// <summary>
-    /// When the pause began, and the time the item in _pausedItem has spent paused: the watchdog
-    /// leaves that time out.
+    /// When the pause began, and the time the item in _pausedItem has spent paused or been moved
+    /// back by Seek or Restart: the watchdog leaves that time out.
     /// </summary>
     private DateTime _pausedAt;
     private PlayoutItem? _pausedItem;
@@ -309,6 +309,7 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
             }
             return;
         }
+        DiscountWatchdog(ActiveEngine.Position - position);
         ActiveEngine.Seek(position);
     }
 
@@ -331,6 +332,9 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
     {
         if (!_isRunning) return;
         _isPaused = false;
+        // From its cue-in the item gets the watchdog's allowance of a fresh start.
+        _pausedItem = _nowPlaying;
+        _pausedTime = DateTime.Now - (_nowPlaying?.StartedAt ?? DateTime.Now);
         ActiveEngine.Seek(TimeSpan.FromSeconds(_nowPlaying?.CueIn ?? 0f));
         ActiveEngine.Play();
     }
@@ -359,12 +363,17 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
         if (_isPaused)
         {
             _isPaused = false;
-            if (_pausedItem != _nowPlaying) { _pausedItem = _nowPlaying; _pausedTime = TimeSpan.Zero; }
-            _pausedTime += DateTime.Now - _pausedAt;
+            DiscountWatchdog(DateTime.Now - _pausedAt);
             ActiveEngine.Play();
             return;
         }
         PlayNext();
+    }
+
+    private void DiscountWatchdog(TimeSpan time)
+    {
+        if (_pausedItem != _nowPlaying) { _pausedItem = _nowPlaying; _pausedTime = TimeSpan.Zero; }
+        _pausedTime += time;
     }
 
     public void Stop()
@@ -450,7 +459,7 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
         {
             var cap = cueOutTick > 0 ? cueOutTick : tick.Duration.TotalSeconds;
             // Five seconds of grace past the mix mark or duration, measured on wall-clock time
-            // since start less the time the item spent paused.
+            // since start less the time the item spent paused or was moved back.
             var paused = tick == _pausedItem ? _pausedTime : TimeSpan.Zero;
             if ((DateTime.Now - tick.StartedAt - paused).TotalSeconds > cap + 5)
             {
