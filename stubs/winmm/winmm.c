@@ -1,8 +1,10 @@
 /* Stand-in for Windows' winmm.dll (the MME waveOut* API) on Linux, for the tests only.
  * NAudio's WaveOutEvent calls these functions; here no sound is made. A thread per open
- * device consumes each written buffer at real-time pace (length / average bytes per second),
- * then clears WHDR_INQUEUE and sets WHDR_DONE in its header. The CALLBACK_EVENT handle is
- * never signalled: WaveOutEvent also polls the flags every DesiredLatency ms.
+ * device takes each written buffer into its own memory when it begins to play it, as a
+ * driver does, so it clears WHDR_INQUEUE and sets WHDR_DONE at once; it then times that
+ * buffer at real-time pace (length / average bytes per second) and counts it in the position
+ * when its time has passed. The CALLBACK_EVENT handle is never signalled: WaveOutEvent polls
+ * the flags every DesiredLatency ms, and finds its buffers handed back by then.
  * Built by tests/DordaNia.Tests/DordaNia.Tests.csproj to libwinmm.dll.so, the name .NET
  * on Linux probes for DllImport("winmm.dll"). Layouts are those of 64-bit Windows. */
 #include <pthread.h>
@@ -37,8 +39,8 @@ typedef struct {
     pthread_mutex_t mu;
     pthread_cond_t cv;
     WAVEHDR *head, *tail;
-    int64_t left_ns;  /* time still to play of head; < 0 = not started */
-    uint32_t avg_bytes, volume, played, gen;  /* gen: bumped when head is taken away */
+    int64_t left_ns;  /* time still to play of the buffer taken; < 0 = none taken */
+    uint32_t avg_bytes, volume, played, gen, taken;  /* gen: bumped when it is dropped */
     int paused, closing;
 } Device;
 
@@ -59,21 +61,24 @@ static void *player(void *arg)
     Device *d = arg;
     pthread_mutex_lock(&d->mu);
     while (!d->closing) {
-        if (d->paused || !d->head) { pthread_cond_wait(&d->cv, &d->mu); continue; }
-        WAVEHDR *h = d->head;
+        if (d->paused || (d->left_ns < 0 && !d->head)) { pthread_cond_wait(&d->cv, &d->mu); continue; }
+        if (d->left_ns < 0) {                       /* take the head and hand it back */
+            WAVEHDR *h = d->head;
+            d->head = h->lpNext;
+            if (!d->head) d->tail = NULL;
+            d->taken = h->dwBufferLength;
+            d->left_ns = (int64_t)d->taken * 1000000000 / d->avg_bytes;
+            finish(h);
+        }
         uint32_t gen = d->gen;
-        if (d->left_ns < 0) d->left_ns = (int64_t)h->dwBufferLength * 1000000000 / d->avg_bytes;
         int64_t end = now_ns() + d->left_ns;
         struct timespec ts = { end / 1000000000, end % 1000000000 };
         pthread_cond_timedwait(&d->cv, &d->mu, &ts); /* CLOCK_MONOTONIC, see waveOutOpen */
-        if (d->gen != gen) continue;                /* reset or unprepared meanwhile */
+        if (d->gen != gen) continue;                /* reset meanwhile */
         d->left_ns = end - now_ns();
         if (d->left_ns > 0) continue;               /* paused, or woken early */
-        d->head = h->lpNext;
-        if (!d->head) d->tail = NULL;
         d->left_ns = -1;
-        d->played += h->dwBufferLength;
-        finish(h);
+        d->played += d->taken;
     }
     pthread_mutex_unlock(&d->mu);
     return NULL;
@@ -114,7 +119,7 @@ static void unlink_hdr(Device *d, WAVEHDR *h)
     WAVEHDR *prev = NULL;
     for (WAVEHDR *p = d->head; p; prev = p, p = p->lpNext) {
         if (p != h) continue;
-        if (prev) prev->lpNext = p->lpNext; else { d->head = p->lpNext; d->left_ns = -1; d->gen++; }
+        if (prev) prev->lpNext = p->lpNext; else d->head = p->lpNext;
         if (d->tail == p) d->tail = prev;
         pthread_cond_signal(&d->cv);
         return;
@@ -160,7 +165,8 @@ static uint32_t set_paused(Device *d, int paused)
 uint32_t waveOutPause(Device *d) { return set_paused(d, 1); }
 uint32_t waveOutRestart(Device *d) { return set_paused(d, 0); }
 
-/* Marks every queued buffer done, rewinds the position and leaves the device unpaused. */
+/* Marks every queued buffer done, drops the one being timed, rewinds the position and leaves
+ * the device unpaused. */
 uint32_t waveOutReset(Device *d)
 {
     if (!d) return MMSYSERR_INVALHANDLE;
