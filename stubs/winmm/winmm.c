@@ -121,7 +121,6 @@ static void unlink_hdr(Device *d, WAVEHDR *h)
         if (p != h) continue;
         if (prev) prev->lpNext = p->lpNext; else d->head = p->lpNext;
         if (d->tail == p) d->tail = prev;
-        pthread_cond_signal(&d->cv);
         return;
     }
 }
