@@ -122,11 +122,12 @@ public class CoreTests
 
         var (lufs, peak) = await LufsAnalyzer.AnalyzeAsync(path);
         Assert.InRange(lufs, expected - 1, expected + 1);
-        // The peak is taken after K-weighting (as its comment says): -6 + 0.69 dB, a little more at the tone's onset.
-        Assert.InRange(peak, -6f, -4f);
+        // The sample peak of the file itself, not of the K-weighted signal (about 0.7 dB higher).
+        Assert.InRange(peak, -6.1f, -5.95f);
 
         var r = await AudioAnalyzer.AnalyzeAsync(path);
         Assert.InRange(r.Lufs, expected - 1, expected + 1);
+        Assert.InRange(r.TruePeakDb, -6.1f, -5.95f);
         Assert.Equal(0.25, r.CueIn, 0.06);
         Assert.Equal(1.75, r.CueOut, 0.06);
         Assert.Equal(2.0, r.Duration.TotalSeconds, 0.01);

@@ -75,6 +75,11 @@ public class PlaybackTests
         Assert.Equal(2f, mixed[^1], 2);                                 // all incoming
         fade.Read(buf, 0, 100);
         Assert.All(buf, s => Assert.Equal(2f, s));                      // incoming passes straight on
+
+        fade.StartCrossfade(new Constant(3f), 0f);                      // no fade: a straight cut
+        fade.Read(buf, 0, 100);
+        Assert.All(buf, s => Assert.Equal(3f, s));
+        Assert.Equal(2, completed);
     }
 
     [Fact]
@@ -89,6 +94,13 @@ public class PlaybackTests
         Assert.Equal(1f, buf[0]);                                       // clipped, not 1.58
         new NormalizationProvider(source, -16f, float.NaN).Read(buf, 0, 8);
         Assert.Equal(0.5f, buf[0]);
+
+        // The AGC rides the gain toward the target loudness (channels summed, -0.691 dB), not the sample peak.
+        source.Value = 0.02f;
+        var agc = new NormalizationProvider(source, -16f, float.NaN, enableAgc: true);
+        var block = new float[44100 * 2];
+        for (int i = 0; i < 20; i++) agc.Read(block, 0, block.Length);
+        Assert.Equal(-16f, -0.691f + 10 * MathF.Log10(2 * block[^1] * block[^1]), 0.5f);
     }
 }
 

@@ -12,10 +12,14 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
 {
     /// <summary>
     /// Fire-and-forget: the load runs on a thread-pool task, so any exception from the repositories
-    /// is unobserved and the list simply keeps its previous contents.
+    /// is unobserved and the list simply keeps its previous contents. Only the latest reload may
+    /// fill the list: an older, slower one that finishes last is dropped.
     /// </summary>
+    private int _libraryReloadVersion;
+
     public void ReloadLibraryTracks()
     {
+        int version = ++_libraryReloadVersion;
         _ = Task.Run(async () =>
         {
             // Lower-casing is redundant with the OrdinalIgnoreCase comparisons below; it only
@@ -36,6 +40,7 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
                 // thread; Invoke blocks this task until the swap finishes.
                 Application.Current!.Dispatcher.Invoke(() =>
                 {
+                    if (version != _libraryReloadVersion) return;
                     LibraryTracks.Clear();
                     foreach (var t in ads)
                         LibraryTracks.Add(t);
@@ -96,6 +101,7 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
 
             Application.Current!.Dispatcher.Invoke(() =>
             {
+                if (version != _libraryReloadVersion) return;
                 LibraryTracks.Clear();
                 foreach (var t in tracks)
                     LibraryTracks.Add(t);

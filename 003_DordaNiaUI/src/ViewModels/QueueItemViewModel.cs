@@ -36,23 +36,24 @@ public class QueueItemViewModel : INotifyPropertyChanged
     public SolidColorBrush RowBackground { get; }
     public SolidColorBrush RowBackgroundHover { get; }
 
-    /// <summary>Per-track sweeper mode tag ("🎙 Sweeper en la intro" / "Sin sweeper en la intro"). Empty = no tag.</summary>
+    /// <summary>Per-track sweeper mode tag ("🎙 Sweeper en la intro" / "… antes de la intro" / "Sin sweeper en la intro"). Empty = no tag.</summary>
     public string SweeperBadge
     {
         get
         {
-            // The OutroOnly mode is shown with the "sweeper in the intro" text; any other value
-            // yields an empty string.
+            // Default plays the sweeper over the intro and OutroOnly before it (the waveform
+            // editor's two choices); no override yields an empty string.
             return Item.QueueSweeperOverride switch
             {
-                DordaNia.Core.Models.IntroSweeperMode.OutroOnly => "🎙 Sweeper en la intro",
+                DordaNia.Core.Models.IntroSweeperMode.Default => "🎙 Sweeper en la intro",
+                DordaNia.Core.Models.IntroSweeperMode.OutroOnly => "🎙 Sweeper antes de la intro",
                 DordaNia.Core.Models.IntroSweeperMode.None => "Sin sweeper en la intro",
                 _ => ""
             };
         }
     }
     /// <summary>
-    /// True for every non-null override, including modes whose badge text is empty.
+    /// True for every non-null override.
     /// </summary>
     public bool HasSweeperBadge => Item.QueueSweeperOverride.HasValue;
 

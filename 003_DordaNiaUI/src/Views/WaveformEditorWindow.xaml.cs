@@ -663,13 +663,19 @@ public partial class WaveformEditorWindow : Window
             _previewWave   = new WaveOutEvent { DesiredLatency = 200 };
             _previewWave.Init(_previewReader);
             // PlaybackStopped may be raised off the UI thread, so the UI work is marshalled
-            // through the Dispatcher.
+            // through the Dispatcher. A stop from an earlier preview leaves the current one alone.
+            var wave = _previewWave;
             _previewWave.PlaybackStopped += (_, _) =>
-                Dispatcher.BeginInvoke(() => { StopPreviewTimer(); HidePlayhead(); });
+                Dispatcher.BeginInvoke(() => { if (wave != _previewWave) return; StopPreviewTimer(); HidePlayhead(); });
             _previewWave.Play();
             StartPreviewTimer();
         }
-        catch { }
+        catch (Exception ex)
+        {
+            StopPreview();
+            StatusBlock.Text = "Error al reproducir: " + ex.Message;
+            StatusBlock.Foreground = MBrushes.Red;
+        }
     }
 
     private void Stop_Click(object sender, RoutedEventArgs e) => StopPreview();

@@ -19,8 +19,8 @@ public static class AudioAnalyzer
     private const int ChunkMs = 50;            // cue detection resolution
 
     /// <summary>
-    /// Runs the whole analysis on a thread-pool thread. Cancellation stops the read loop early, and
-    /// the result then covers only the audio read so far rather than throwing.
+    /// Runs the whole analysis on a thread-pool thread. Cancellation stops the read loop early and
+    /// throws, so no partial result is returned.
     /// </summary>
     public static async Task<AnalysisResult> AnalyzeAsync(
         string filePath,
@@ -61,7 +61,7 @@ public static class AudioAnalyzer
 
         // Gating block energies + per-chunk RMS for cue detection
         var blockEnergies = new List<double>(capacity: (int)(durationSec * 10) + 8);
-        // This is the peak of the K-weighted signal at the file's own sample rate, with no
+        // This is the peak of the unfiltered samples at the file's own sample rate, with no
         // oversampling, so inter-sample peaks are not captured.
         float truePeak = 0f;
 
@@ -87,8 +87,9 @@ public static class AudioAnalyzer
         var read = new float[chunkFrames * channels];
         var filtered = new float[chunkFrames * channels];
         int n;
-        while ((n = sampleProvider.Read(read, 0, read.Length)) > 0 && !ct.IsCancellationRequested)
+        while ((n = sampleProvider.Read(read, 0, read.Length)) > 0)
         {
+            ct.ThrowIfCancellationRequested();
             // Cue-point level
             float sumSq = 0f;
             // The final read may be short, so only the first n samples count. n is always above
@@ -96,14 +97,14 @@ public static class AudioAnalyzer
             for (int i = 0; i < n; i++) sumSq += read[i] * read[i];
             levels.Add((float)Math.Sqrt(sumSq / n));
 
-            // Copy, then K-filter for peak and loudness
+            // Copy, then K-filter for loudness
             Array.Copy(read, filtered, n);
             kShelf.Process(filtered, n);
             kHp.Process(filtered, n);
 
             for (int i = 0; i < n; i++)
             {
-                float a = MathF.Abs(filtered[i]);
+                float a = MathF.Abs(read[i]);
                 if (a > truePeak) truePeak = a;
 
                 // The ring fills linearly until it reaches full size. After that each hop's worth
@@ -130,7 +131,7 @@ public static class AudioAnalyzer
         float peakDb = truePeak > 0 ? 20f * MathF.Log10(truePeak) : -144f;
 
         // --- Cue point detection ---
-        int minSilenceChunks = Math.Max(1, (int)Math.Ceiling(minSilSec / (ChunkMs / 1000.0)));
+        int minSilenceChunks = Math.Max(1, (int)Math.Ceiling(minSilSec / (ChunkMs / 1000f)));
 
         float cueIn = 0f;
         for (int i = 0; i < levels.Count; i++)
@@ -190,8 +191,8 @@ public static class AudioAnalyzer
     /// <summary>ITU-R BS.1770-4 two-stage gating on block energies.</summary>
     private static double GatedLoudness(List<double> blocks)
     {
-        // Absolute gate in energy terms
-        double absThresh = Math.Pow(10, AbsoluteGate / 10.0) / 8.0;
+        // Absolute gate in energy terms: a block's loudness is -0.691 + 10·log10(energy).
+        double absThresh = Math.Pow(10, (AbsoluteGate + 0.691) / 10.0);
         var above = blocks.Where(b => b > absThresh).ToList();
         if (above.Count == 0) return -144;
 

@@ -72,8 +72,8 @@ public sealed class CrossfadeSampleProvider : ISampleProvider, IDisposable
         for (int i = 0; i < read; i++)
         {
             // t runs from 0 to 1 over _fadeSamples, so cos² + sin² stays 1 and summed power holds
-            // steady through the fade. A zero-length fade gives NaN or infinity here.
-            float t        = Math.Min(1f, (float)_fadePosition / _fadeSamples);
+            // steady through the fade. A zero-length fade goes straight to the incoming source.
+            float t        = _fadeSamples > 0 ? Math.Min(1f, (float)_fadePosition / _fadeSamples) : 1f;
             float gainOut  = MathF.Cos(t * MathF.PI / 2f);   // 1 → 0
             float gainIn   = MathF.Sin(t * MathF.PI / 2f);   // 0 → 1
 
@@ -89,7 +89,8 @@ public sealed class CrossfadeSampleProvider : ISampleProvider, IDisposable
         if (_fadePosition >= _fadeSamples)
         {
             // The incoming source becomes the new outgoing one, so the next Read goes straight
-            // through without mixing.
+            // through without mixing. The finished outgoing source is released.
+            (_outgoing as IDisposable)?.Dispose();
             _outgoing    = _incoming;
             _incoming    = null;
             _crossfading = false;

@@ -36,7 +36,7 @@ public sealed class LoopbackAudioMeter : IDisposable
 
             for (int i = 0; i < sessions.Count; i++)
             {
-                var session = sessions[i];
+                using var session = sessions[i];
                 if (session.GetProcessID == _pid)
                 {
                     var meterInfo = session.AudioMeterInformation;

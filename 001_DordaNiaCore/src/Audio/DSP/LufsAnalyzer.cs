@@ -55,20 +55,19 @@ public static class LufsAnalyzer
         int read;
         while ((read = sampleProvider.Read(readBuffer, 0, readBuffer.Length)) > 0)
         {
-            if (ct.IsCancellationRequested) break;
+            ct.ThrowIfCancellationRequested();
 
-            // Stage order is shelf then high-pass. Both filters keep per-channel state across
-            // reads, so they must see the stream once, in sequence.
-            ApplyBiquad(pre1, readBuffer, read);
-            ApplyBiquad(pre2, readBuffer, read);
-
-            // The peak is taken after K-weighting, so it is the peak of the filtered signal, not
-            // of the raw file.
+            // The peak is taken before K-weighting, so it is the sample peak of the raw file.
             for (int i = 0; i < read; i++)
             {
                 float abs = MathF.Abs(readBuffer[i]);
                 if (abs > peakLinear) peakLinear = abs;
             }
+
+            // Stage order is shelf then high-pass. Both filters keep per-channel state across
+            // reads, so they must see the stream once, in sequence.
+            ApplyBiquad(pre1, readBuffer, read);
+            ApplyBiquad(pre2, readBuffer, read);
 
             // Accumulate into blocks
             for (int i = 0; i < read; i++)
@@ -106,8 +105,8 @@ public static class LufsAnalyzer
 
     private static double ComputeGatedLoudness(List<double> blocks)
     {
-        // The absolute gate is applied in energy terms and also divided by 8.
-        double absGateThreshold = Math.Pow(10.0, AbsoluteGate / 10.0) / 8.0;
+        // The absolute gate is applied in energy terms: a block's loudness is -0.691 + 10·log10(energy).
+        double absGateThreshold = Math.Pow(10.0, (AbsoluteGate + 0.691) / 10.0);
 
         // Pass 1: absolute gate
         var absGated = blocks.Where(b => b > absGateThreshold).ToList();

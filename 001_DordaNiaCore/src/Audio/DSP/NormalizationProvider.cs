@@ -17,6 +17,7 @@ public sealed class NormalizationProvider : ISampleProvider
     private readonly float _agcRelease;
     private readonly float _agcTarget;
     private float _agcGain = 1f;
+    private float _agcPower;
     private bool  _agcEnabled;
 
     public WaveFormat WaveFormat => _source.WaveFormat;
@@ -70,11 +71,13 @@ public sealed class NormalizationProvider : ISampleProvider
 
             if (_agcEnabled)
             {
-                float absSample = MathF.Abs(sample);
-                float targetLin = DecibelToLinear(_agcTarget);
-                // A target LUFS value is used here as a per-sample peak level. Near-silent samples
-                // leave the gain unchanged.
-                float desired   = absSample > 1e-6f ? targetLin / absSample : _agcGain;
+                // The target LUFS is compared with the running loudness (a slow mean square,
+                // channels summed, -0.691 dB offset), not with each sample's peak. Near-silence
+                // leaves the gain unchanged.
+                _agcPower += (sample * sample - _agcPower) * _agcRelease;
+                float level     = MathF.Sqrt(_agcPower * WaveFormat.Channels);
+                float targetLin = DecibelToLinear(_agcTarget + 0.691f);
+                float desired   = level > 1e-6f ? targetLin / level : _agcGain;
                 desired = Math.Clamp(desired, 0.01f, 10f);
 
                 // The gain falls fast, using attack, and rises slowly, using release, so it reacts

@@ -192,11 +192,11 @@ public sealed class VstPlugin : IDisposable
 
         // Spin up to ~100 ms waiting for any in-flight Process to finish
         long deadline = Stopwatch.GetTimestamp() + Stopwatch.Frequency / 10;
-        // The wait gives up after 100 ms, after which the suspend and resume cycle can overlap a
-        // Process call.
-        while (Interlocked.CompareExchange(ref _processing, 0, 0) != 0)
+        // The flag is taken for the whole cycle, so no Process call overlaps it: blocks that come
+        // meanwhile pass through unprocessed. If the wait gives up after 100 ms, the reset is skipped.
+        while (Interlocked.CompareExchange(ref _processing, 1, 0) != 0)
         {
-            if (Stopwatch.GetTimestamp() > deadline) break;
+            if (Stopwatch.GetTimestamp() > deadline) return;
             Thread.SpinWait(50);
         }
 
@@ -206,6 +206,7 @@ public sealed class VstPlugin : IDisposable
             Dispatch(EffMainsChanged, 0, 1, 0f);  // resume
         }
         catch { }
+        finally { Interlocked.Exchange(ref _processing, 0); }
     }
 
     // ── Dispatch / Unload ────────────────────────────────────────
@@ -255,8 +256,8 @@ public sealed class VstPlugin : IDisposable
     // ── audioMaster callback ─────────────────────────────────────
 
     private const int AudioMasterVersion      = 1;
-    private const int AudioMasterGetSampleRate= 14;
-    private const int AudioMasterGetBlockSize = 15;
+    private const int AudioMasterGetSampleRate= 16;
+    private const int AudioMasterGetBlockSize = 17;
     private const int AudioMasterGetSpeaker   = 20;
 
     private nint OnAudioMaster(nint effect, int opcode, int index, nint value, nint ptr, float opt)
@@ -277,6 +278,9 @@ public sealed class VstPlugin : IDisposable
     {
         if (_disposed) return;
         _disposed = true;
+        // Waits for an in-flight Process and keeps later ones out, so the library is never freed
+        // under a native call.
+        while (Interlocked.CompareExchange(ref _processing, 1, 0) != 0) Thread.SpinWait(50);
         Unload();
     }
 
@@ -319,12 +323,13 @@ public static class VstPluginHost
         // submitting new buffers to the old plugin.
         var old = _current;
         // While the new plugin loads, Current is null and audio passes through. If Load throws,
-        // the old plugin is lost and never disposed.
+        // the old plugin is disposed all the same and none stays loaded.
         _current     = null;
         CurrentPath  = null;
 
         var plugin = new VstPlugin();
-        plugin.Load(dllPath, sampleRate, blockSize);
+        try { plugin.Load(dllPath, sampleRate, blockSize); }
+        catch { old?.Dispose(); throw; }
         _current    = plugin;
         CurrentPath = dllPath;
 

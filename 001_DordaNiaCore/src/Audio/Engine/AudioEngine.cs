@@ -123,12 +123,14 @@ public sealed class AudioEngine : IAudioEngine
         }
 
         ISampleProvider provider = _fileReader.ToSampleProvider();
-        // Every path ends at 44.1 kHz stereo. Mono is widened before resampling, since the
-        // resampler keeps the source channel count.
+        // Every path ends at 44.1 kHz stereo. Mono is widened and more channels are cut to the
+        // first pair (front left/right) before resampling, since the resampler keeps the source
+        // channel count.
         if (_fileReader.WaveFormat.SampleRate != 44_100 || _fileReader.WaveFormat.Channels != 2)
         {
             // Resample to 44.1 kHz stereo
-            var stereo = provider.WaveFormat.Channels == 1 ? provider.ToStereo() : provider;
+            var stereo = provider.WaveFormat.Channels == 1 ? provider.ToStereo()
+                : provider.WaveFormat.Channels > 2 ? new MultiplexingSampleProvider(new[] { provider }, 2) : provider;
             provider = new WdlResamplingSampleProvider(stereo, 44_100);
         }
         else if (_fileReader.WaveFormat.Channels == 1)

@@ -159,7 +159,7 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
             }
             if (_loopNext != null) return _loopNext;
         }
-        return _queue.Count > 0 ? _queue[0] : null;
+        lock (_queue) return _queue.Count > 0 ? _queue[0] : null;
     }
 
     /// <summary>Saca de la cola el elemento entregado por <see cref="PeekNext"/>.</summary>
@@ -172,10 +172,13 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
             _loopNext = null;
             _loopSource = null;
         }
-        else if (_queue.Count > 0 && ReferenceEquals(_queue[0], item))
-            _queue.RemoveAt(0);
-        else
-            _queue.Remove(item);
+        else lock (_queue)
+        {
+            if (_queue.Count > 0 && ReferenceEquals(_queue[0], item))
+                _queue.RemoveAt(0);
+            else
+                _queue.Remove(item);
+        }
     }
 
     public int DeviceNumber
@@ -185,12 +188,12 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
 
     public void Enqueue(PlayoutItem item)
     {
-        _queue.Add(item);
+        lock (_queue) _queue.Add(item);
     }
 
     public void EnqueueRange(IEnumerable<PlayoutItem> items)
     {
-        _queue.AddRange(items);
+        lock (_queue) _queue.AddRange(items);
     }
 
     /// <summary>
@@ -200,30 +203,34 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
     {
         // Out-of-range indexes are clamped instead of rejected. Example: -3 inserts at the front,
         // and 99 on a 5-item queue appends.
-        int pos = Math.Clamp(index, 0, _queue.Count);
-        _queue.Insert(pos, item);
+        lock (_queue) _queue.Insert(Math.Clamp(index, 0, _queue.Count), item);
     }
 
     public void RemoveAt(int index)
     {
-        if (index >= 0 && index < _queue.Count)
-            _queue.RemoveAt(index);
+        lock (_queue)
+            if (index >= 0 && index < _queue.Count)
+                _queue.RemoveAt(index);
     }
 
     public IReadOnlyList<Guid> RemoveByTrackId(int trackId)
     {
         // The ids are collected before removal. Every entry with that track id is dropped,
         // including duplicates, and an empty list means none matched.
-        var removed = _queue.Where(i => i.TrackId == trackId).Select(i => i.Id).ToList();
-        _queue.RemoveAll(i => i.TrackId == trackId);
-        return removed;
+        lock (_queue)
+        {
+            var removed = _queue.Where(i => i.TrackId == trackId).Select(i => i.Id).ToList();
+            _queue.RemoveAll(i => i.TrackId == trackId);
+            return removed;
+        }
     }
 
-    public IReadOnlyList<PlayoutItem> Queue => _queue.AsReadOnly();
+    /// <summary>A copy of the queue: the monitor timer takes items from it on another thread.</summary>
+    public IReadOnlyList<PlayoutItem> Queue { get { lock (_queue) return _queue.ToList(); } }
 
     public void UpdateItemEchoTail(int trackId, bool echoTail)
     {
-        foreach (PlayoutItem item in _queue.Where(i => i.TrackId == trackId))
+        foreach (PlayoutItem item in Queue.Where(i => i.TrackId == trackId))
             item.EchoTail = echoTail;
         if (_nowPlaying?.TrackId == trackId)
             _nowPlaying.EchoTail = echoTail;
@@ -237,7 +244,7 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
             _nowPlaying.CueOut = cueOut;
             _nowPlaying.FadeOut = fadeOut;
         }
-        foreach (PlayoutItem item in _queue.Where(i => i.TrackId == trackId))
+        foreach (PlayoutItem item in Queue.Where(i => i.TrackId == trackId))
         {
             item.CueIn = cueIn;
             item.CueOut = cueOut;
@@ -262,11 +269,14 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
     {
         // The uint casts reject negative indexes and indexes past the end in one comparison.
         // toIndex must also be an existing position, so moving to Count is refused.
-        if ((uint)fromIndex >= (uint)_queue.Count) return;
-        if ((uint)toIndex >= (uint)_queue.Count) return;
-        var item = _queue[fromIndex];
-        _queue.RemoveAt(fromIndex);
-        _queue.Insert(toIndex, item);
+        lock (_queue)
+        {
+            if ((uint)fromIndex >= (uint)_queue.Count) return;
+            if ((uint)toIndex >= (uint)_queue.Count) return;
+            var item = _queue[fromIndex];
+            _queue.RemoveAt(fromIndex);
+            _queue.Insert(toIndex, item);
+        }
     }
 
     #region Eventos
@@ -726,8 +736,9 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
                 _nowPlaying = null;
                 ItemCompleted?.Invoke(this, item);
                 // Moves straight on to the following item. Each unreadable file adds one more
-                // recursive PlayNext.
-                if (_isRunning) PlayNext();
+                // recursive PlayNext. With nothing left the playout stops, as at the end of the queue.
+                if (PeekNext() == null) _isRunning = false;
+                else if (_isRunning) PlayNext();
                 return;
             }
             item.StartedAt = DateTime.Now;
@@ -859,10 +870,13 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
                     nextItem.Status = PlayoutStatus.Error;
                     // The outgoing engine, now standby after the swap, keeps fading. PlayNext then
                     // loads the following item into the active engine.
+                    // With nothing left the playout stops, as at the end of the queue.
                     fadingOut.SetVstActive(true);     // la saliente vuelve a pasar por el VST
+                    _nowPlaying = null;
                     ItemCompleted?.Invoke(this, nextItem);
                     _ = FadeOutThenPreloadAsync(fadingOut, fadingItem, xFade, ct);
-                    if (_isRunning) PlayNext();
+                    if (PeekNext() == null) _isRunning = false;
+                    else if (_isRunning) PlayNext();
                     return;
                 }
                 nextItem.StartedAt = DateTime.Now;
@@ -999,9 +1013,11 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
         {
             if (!_isRunning || _isPaused || !ReferenceEquals(song, _nowPlaying)) return false;
             EndIntroOverlayLocked();
+            WaveStream? reader = null;
+            WaveOutEvent? output = null;
             try
             {
-                WaveStream reader = AudioFileReaderFactory.CreateReader(filePath);
+                reader = AudioFileReaderFactory.CreateReader(filePath);
                 // A cue-in past the end of the file is ignored, and the sweeper plays from the
                 // start.
                 if (cueIn > 0f && cueIn < reader.TotalTime.TotalSeconds)
@@ -1010,7 +1026,7 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
                 if (reader.WaveFormat.SampleRate != 44100 || reader.WaveFormat.Channels != 2)
                     provider = new WdlResamplingSampleProvider(provider.ToStereo(), 44100);
                 provider = new NormalizationProvider(provider, TargetLufs, lufs, false);
-                var output = new WaveOutEvent { DesiredLatency = 200, DeviceNumber = _engineA.DeviceNumber };
+                output = new WaveOutEvent { DesiredLatency = 200, DeviceNumber = _engineA.DeviceNumber };
                 output.Init(provider, false);
                 // The handler captures this generation, so a stop raised later by a replaced
                 // output cannot undo the current duck.
@@ -1028,6 +1044,10 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
             catch (Exception ex)
             {
                 Diag($"Sweeper sobre la intro falló: {ex.GetType().Name}: {ex.Message}");
+                // The reader and output are released here too when the failure came before
+                // they were stored in the fields.
+                if (!ReferenceEquals(output, _overlayOut)) output?.Dispose();
+                if (!ReferenceEquals(reader, _overlayReader)) reader?.Dispose();
                 EndIntroOverlayLocked();
                 return false;
             }
@@ -1112,7 +1132,7 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
     {
         // _nowPlaying is added to the queue items so that the track on air also gets the new intro
         // mark. A null entry is skipped.
-        foreach (var item in _queue.Where(i => i.TrackId == trackId).Append(_nowPlaying))
+        foreach (var item in Queue.Where(i => i.TrackId == trackId).Append(_nowPlaying))
         {
             if (item == null || item.TrackId != trackId) continue;
             item.IntroEnd = introEnd;

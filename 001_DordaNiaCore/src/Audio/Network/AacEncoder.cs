@@ -26,7 +26,7 @@ internal sealed class AacEncoder : IDisposable
         new("f7e34c9a-42e8-4714-b74b-cb29d72c35e5");
 
     private static readonly Guid MF_MT_AUDIO_SAMPLES_PER_SECOND =
-        new("5faeeae7-0290-4c31-9e8a-c534f68d9eda");
+        new("5faeeae7-0290-4c31-9e8a-c534f68d9dba");
 
     private static readonly Guid MF_MT_AUDIO_NUM_CHANNELS =
         new("37e48bf5-645e-4c5b-89de-ada9e29b696a");
@@ -68,6 +68,9 @@ internal sealed class AacEncoder : IDisposable
 
     [DllImport("mfplat.dll")]
     private static extern int MFStartup(int Version, int dwFlags);
+
+    [DllImport("mfplat.dll")]
+    private static extern int MFShutdown();
 
     [DllImport("ole32.dll")]
     private static extern int CoCreateInstance(
@@ -120,7 +123,9 @@ internal sealed class AacEncoder : IDisposable
         _sampleRate = sampleRate;
         // 1024 frames * 2 ch * 2 bytes/sample = one AAC frame aligned
         _pcmAccum = new byte[1024 * Channels * (BitsPerSample / 8)];
-        Init();
+        // A failed Init releases the transform it already created: no instance is left to dispose.
+        try { Init(); }
+        catch { Dispose(); throw; }
     }
 
     // ---- Init ------------------------------------------------------------
@@ -417,6 +422,8 @@ internal sealed class AacEncoder : IDisposable
 
         Marshal.ReleaseComObject(_mft);
         _mft = null;
+        // Matches Init's MFStartup, which came before the transform was created.
+        MFShutdown();
     }
 
     private static void SafeRelease(object? obj)

@@ -538,7 +538,7 @@ public sealed class StreamingService : IDisposable
         // device.
         if (!string.IsNullOrEmpty(deviceId))
         {
-            var enumerator = new MMDeviceEnumerator();
+            using var enumerator = new MMDeviceEnumerator();
             try
             {
                 var device = enumerator.GetDevice(deviceId);

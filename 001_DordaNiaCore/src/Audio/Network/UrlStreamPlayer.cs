@@ -15,6 +15,8 @@ public sealed class UrlStreamPlayer : IDisposable
     private MediaFoundationReader? _mfReader;
     private CancellationTokenSource? _cts;
     private Task? _readTask;
+    private HttpClient? _http;
+    private HttpResponseMessage? _response;
 
     public bool IsPlaying => _waveOut?.PlaybackState == PlaybackState.Playing;
 
@@ -79,14 +81,14 @@ public sealed class UrlStreamPlayer : IDisposable
 
         try
         {
-            var http = new HttpClient();
+            var http = _http = new HttpClient();
             http.DefaultRequestHeaders.UserAgent.ParseAdd(
                 "Mozilla/5.0 (Windows NT 10.0; Win64; x64)");
             // Requests the stream without interleaved ICY metadata, so the body holds only MP3
             // frames for Mp3Frame.LoadFromStream.
             http.DefaultRequestHeaders.TryAddWithoutValidation("Icy-MetaData", "0");
 
-            var resp = await http.GetAsync(url,
+            var resp = _response = await http.GetAsync(url,
                 HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false);
             if (!resp.IsSuccessStatusCode || token.IsCancellationRequested) return false;
 
@@ -102,11 +104,12 @@ public sealed class UrlStreamPlayer : IDisposable
             DecodedFormat = $"{sr} Hz · {ch}ch · MP3 {firstFrame.BitRate} kbps";
 
             // Holds up to 8 s of PCM. The decode loop pauses above 5 s, so the buffer is not
-            // expected to fill.
-            _buffer = new BufferedWaveProvider(pcmFormat)
+            // expected to fill. An empty buffer plays silence, so the output does not stop before
+            // the first frames are decoded or on a short underrun; the decode loop reports the end.
+            var buffer = _buffer = new BufferedWaveProvider(pcmFormat)
             {
                 BufferDuration = TimeSpan.FromSeconds(8),
-                ReadFully = false
+                ReadFully = true
             };
 
             _waveOut = new WaveOutEvent { DesiredLatency = 300 };
@@ -120,7 +123,7 @@ public sealed class UrlStreamPlayer : IDisposable
             // Runs with CancellationToken.None so the task always starts. The loop watches the
             // token itself.
             _readTask = Task.Run(() =>
-                Mp3DecodeLoop(networkStream, currentFrame, pcmFormat, token),
+                Mp3DecodeLoop(networkStream, currentFrame, pcmFormat, buffer, token),
                 CancellationToken.None);
 
             return true;
@@ -135,6 +138,7 @@ public sealed class UrlStreamPlayer : IDisposable
         System.IO.Stream networkStream,
         Mp3Frame currentFrame,
         WaveFormat pcmFormat,
+        BufferedWaveProvider buffer,
         CancellationToken token)
     {
         using var decomp = new AcmMp3FrameDecompressor(
@@ -149,7 +153,7 @@ public sealed class UrlStreamPlayer : IDisposable
         while (!token.IsCancellationRequested)
         {
             // Throttles decoding to playback speed by waiting while more than 5 s is queued.
-            while (_buffer!.BufferedDuration > TimeSpan.FromSeconds(5) &&
+            while (buffer.BufferedDuration > TimeSpan.FromSeconds(5) &&
                    !token.IsCancellationRequested)
             {
                 System.Threading.Thread.Sleep(100);
@@ -161,7 +165,7 @@ public sealed class UrlStreamPlayer : IDisposable
             {
                 int written = decomp.DecompressFrame(currentFrame, pcm, 0);
                 if (written > 0)
-                    _buffer.AddSamples(pcm, 0, written);
+                    buffer.AddSamples(pcm, 0, written);
 
                 currentFrame = Mp3Frame.LoadFromStream(networkStream)!;
                 if (currentFrame is null) break;
@@ -199,6 +203,11 @@ public sealed class UrlStreamPlayer : IDisposable
         _buffer = null;
         _mfReader?.Dispose();
         _mfReader = null;
+        // Closes the MP3 connection; the decode loop's next read then fails and ends it.
+        _response?.Dispose();
+        _response = null;
+        _http?.Dispose();
+        _http = null;
     }
 
     public void Dispose() => Stop();

@@ -67,13 +67,13 @@ public sealed class StreamUrlViewModel : BaseViewModel
 
     public string StartTime  { get => _entry.StartTime;  set { _entry.StartTime = value;   OnPropertyChanged(nameof(StartTime)); } }
     public string EndTime    { get => _entry.EndTime;    set { _entry.EndTime = value;     OnPropertyChanged(nameof(EndTime)); } }
-    public bool Monday       { get => _entry.Monday;     set { _entry.Monday = value;      OnPropertyChanged(nameof(Monday)); } }
-    public bool Tuesday      { get => _entry.Tuesday;    set { _entry.Tuesday = value;     OnPropertyChanged(nameof(Tuesday)); } }
-    public bool Wednesday    { get => _entry.Wednesday;  set { _entry.Wednesday = value;   OnPropertyChanged(nameof(Wednesday)); } }
-    public bool Thursday     { get => _entry.Thursday;   set { _entry.Thursday = value;    OnPropertyChanged(nameof(Thursday)); } }
-    public bool Friday       { get => _entry.Friday;     set { _entry.Friday = value;      OnPropertyChanged(nameof(Friday)); } }
-    public bool Saturday     { get => _entry.Saturday;   set { _entry.Saturday = value;    OnPropertyChanged(nameof(Saturday)); } }
-    public bool Sunday       { get => _entry.Sunday;     set { _entry.Sunday = value;      OnPropertyChanged(nameof(Sunday)); } }
+    public bool Monday       { get => _entry.Monday;     set { _entry.Monday = value;      OnPropertyChanged(nameof(Monday)); OnPropertyChanged(nameof(DaysDisplay)); } }
+    public bool Tuesday      { get => _entry.Tuesday;    set { _entry.Tuesday = value;     OnPropertyChanged(nameof(Tuesday)); OnPropertyChanged(nameof(DaysDisplay)); } }
+    public bool Wednesday    { get => _entry.Wednesday;  set { _entry.Wednesday = value;   OnPropertyChanged(nameof(Wednesday)); OnPropertyChanged(nameof(DaysDisplay)); } }
+    public bool Thursday     { get => _entry.Thursday;   set { _entry.Thursday = value;    OnPropertyChanged(nameof(Thursday)); OnPropertyChanged(nameof(DaysDisplay)); } }
+    public bool Friday       { get => _entry.Friday;     set { _entry.Friday = value;      OnPropertyChanged(nameof(Friday)); OnPropertyChanged(nameof(DaysDisplay)); } }
+    public bool Saturday     { get => _entry.Saturday;   set { _entry.Saturday = value;    OnPropertyChanged(nameof(Saturday)); OnPropertyChanged(nameof(DaysDisplay)); } }
+    public bool Sunday       { get => _entry.Sunday;     set { _entry.Sunday = value;      OnPropertyChanged(nameof(Sunday)); OnPropertyChanged(nameof(DaysDisplay)); } }
     public bool IsEnabled    { get => _entry.IsEnabled;  set { _entry.IsEnabled = value;  OnPropertyChanged(nameof(IsEnabled)); } }
 
     /// <summary>
@@ -114,7 +114,7 @@ public sealed class EncoderServerViewModel : BaseViewModel
     /// DisplayName is built from Name and Type, so both setters raise it as well.
     /// </summary>
     public string Name           { get => _server.Name;           set { _server.Name = value;           OnPropertyChanged(nameof(Name)); OnPropertyChanged(nameof(DisplayName)); } }
-    public EncoderType Type      { get => _server.Type;           set { _server.Type = value;           OnPropertyChanged(nameof(Type)); OnPropertyChanged(nameof(DisplayName)); } }
+    public EncoderType Type      { get => _server.Type;           set { _server.Type = value;           OnPropertyChanged(nameof(Type)); OnPropertyChanged(nameof(DisplayName)); OnPropertyChanged(nameof(ShowMount)); } }
     public string Host           { get => _server.Host;           set { _server.Host = value;           OnPropertyChanged(nameof(Host)); } }
     public int Port              { get => _server.Port;           set { _server.Port = value;           OnPropertyChanged(nameof(Port)); } }
     public string Password       { get => _server.Password;       set { _server.Password = value;       OnPropertyChanged(nameof(Password)); } }
