@@ -81,7 +81,7 @@ public sealed class NormalizationProvider : ISampleProvider
                 desired = Math.Clamp(desired, 0.01f, 10f);
 
                 // The gain falls fast, using attack, and rises slowly, using release, so it reacts
-                // sharply to loud peaks.
+                // sharply to loud passages.
                 if (desired < _agcGain)
                     _agcGain += (desired - _agcGain) * _agcAttack;
                 else
