@@ -10,13 +10,13 @@ namespace DordaNia.UI.ViewModels;
 /// </summary>
 public sealed partial class MainViewModel : BaseViewModel, IDisposable
 {
+    private int _libraryReloadVersion;
+
     /// <summary>
     /// Fire-and-forget: the load runs on a thread-pool task, so any exception from the repositories
     /// is unobserved and the list simply keeps its previous contents. Only the latest reload may
     /// fill the list: an older, slower one that finishes last is dropped.
     /// </summary>
-    private int _libraryReloadVersion;
-
     public void ReloadLibraryTracks()
     {
         int version = ++_libraryReloadVersion;
