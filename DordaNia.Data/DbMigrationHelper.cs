@@ -28,10 +28,6 @@ namespace DordaNia.Data
             // edits to EchoTail are never overwritten.
             if (AddColumnIfMissing(conn, "Tracks", "EchoTail", "INTEGER NOT NULL DEFAULT 0"))
             {
-                // Une seule fois, à l'introduction de l'option : les pistes
-                // qui avaient déjà une coupe de fin explicite reprennent le
-                // comportement historique (coupe sèche), pour qu'une mise à
-                // jour ne change l'antenne de personne en silence.
                 using var fix = conn.CreateCommand();
                 // Tracks with an explicit cue-out and no fade keep a hard cut, matching their
                 // behaviour before the column existed.
@@ -172,8 +168,8 @@ namespace DordaNia.Data
         }
 
         /// <summary>
-        /// Une fois par base : recalcule PlayCount et LastPlayed des pistes
-        /// à partir de l'historique de diffusion (hors publicités).
+        /// Once per database: rebuilds the tracks' PlayCount and LastPlayed
+        /// from the play history (advertisements left out).
         /// </summary>
         private static void ApplyDataFixes(SqliteConnection conn)
         {
@@ -192,9 +188,8 @@ namespace DordaNia.Data
                 // every track; without the index each track lookup is a full scan of PlayStats.
                 string[] steps =
                 {
-                    // On agrège d'abord l'historique une seule fois, par
-                    // artiste et titre normalisés, puis on joint les pistes
-                    // par égalité sur ces mêmes clés.
+                    // The history is aggregated once, by normalised artist
+                    // and title, then the tracks are joined on those keys.
                     @"CREATE TEMP TABLE PlayStats AS
                         SELECT lower(trim(Artist)) AS A, lower(trim(Title)) AS T,
                                COUNT(*) AS N, MAX(PlayedAt) AS LastAt
@@ -207,8 +202,8 @@ namespace DordaNia.Data
                                       WHERE s.A = lower(trim(Tracks.Artist)) AND s.T = lower(trim(Tracks.Title)))
                       WHERE PlayCount = 0 AND trim(Title) <> ''",
                     "DROP TABLE temp.PlayStats",
-                    // Fixé à l'intérieur de la transaction : la base n'est
-                    // marquée comme faite que si tout a été validé.
+                    // Set inside the transaction: the database is marked
+                    // done only once everything is committed.
                     "PRAGMA user_version = 1",
                 };
                 // A deferred transaction takes the write lock only at the first write, so a
@@ -226,8 +221,8 @@ namespace DordaNia.Data
             }
             catch (SqliteException)
             {
-                // Réessaiera au prochain démarrage : la version n'est pas
-                // marquée tant que la transaction n'a pas été validée.
+                // Retried at the next start: the version is not marked
+                // until the transaction is committed.
             }
             finally
             {

@@ -38,7 +38,7 @@ namespace DordaNia.Data.Repositories
             using var ctx = Ctx();
             return await ctx.Advertisements
                 .Where(a => a.Client != null && a.Client != "")
-                .Select(a => a.Client!)
+                .Select(a => a.Client)
                 .Distinct()
                 .OrderBy(c => c)
                 .ToListAsync();

@@ -24,8 +24,8 @@ public class CategoryRepository
         // their SubCategories filled.
         return await ctx.Categories
             .Where(c => c.ParentCategoryId == null)
-            .Include(c => c.SubCategories)!
-                .ThenInclude(c => c.SubCategories)!
+            .Include(c => c.SubCategories)
+                .ThenInclude(c => c.SubCategories)
                     .ThenInclude(c => c.SubCategories)
             .OrderBy(c => c.Type)
             .ThenBy(c => c.Name)

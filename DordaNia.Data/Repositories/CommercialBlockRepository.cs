@@ -43,8 +43,8 @@ public class CommercialBlockRepository
     public async Task DeleteAsync(int id)
     {
         using var ctx = Ctx();
-        var c = await ctx.CommercialBlocks.FindAsync(id);
-        if (c != null) { ctx.CommercialBlocks.Remove(c); await ctx.SaveChangesAsync(); }
+        var block = await ctx.CommercialBlocks.FindAsync(id);
+        if (block != null) { ctx.CommercialBlocks.Remove(block); await ctx.SaveChangesAsync(); }
     }
 
     public async Task<List<Advertisement>> GetBlockAdsAsync(int blockId)

@@ -24,8 +24,7 @@ public class PlaybackLogRepository
     {
         using var ctx = Ctx();
         var q = ctx.PlaybackLogs.Include(l => l.Ad)
-            .Where(l => l.Ad.Category == AdCategory.Commercial)
-            .AsQueryable();
+            .Where(l => l.Ad.Category == AdCategory.Commercial);
 
         // The all-clients label from the picker means no client filter, same as null or empty.
         if (!string.IsNullOrEmpty(client) && client != "Todos los clientes")

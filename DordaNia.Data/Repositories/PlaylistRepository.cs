@@ -11,7 +11,7 @@ public class PlaylistRepository
     {
         using var ctx = Ctx();
         return await ctx.Playlists.AsNoTracking()
-            .Include(p => p.Items).ThenInclude(i => i.Track!).ThenInclude(t => t.Category)
+            .Include(p => p.Items).ThenInclude(i => i.Track).ThenInclude(t => t.Category)
             .OrderBy(p => p.Name)
             .ToListAsync();
     }
@@ -32,8 +32,8 @@ public class PlaylistRepository
         using var ctx = Ctx();
         var pl = await ctx.Playlists.AsNoTracking()
             .Include(p => p.Items)
-            .ThenInclude(i => i.Track!)
-            .ThenInclude(t => t.Category!)
+            .ThenInclude(i => i.Track)
+            .ThenInclude(t => t.Category)
             .ThenInclude(c => c.ParentCategory)
             .FirstOrDefaultAsync(p => p.Id == id);
 

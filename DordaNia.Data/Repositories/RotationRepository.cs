@@ -12,7 +12,7 @@ public class RotationRepository
         using var ctx = Ctx();
         return await ctx.Rotations
             .Include(r => r.Elements.OrderBy(e => e.Position))
-                .ThenInclude(e => e.Category!)
+                .ThenInclude(e => e.Category)
             .OrderBy(r => r.Name)
             .ToListAsync();
     }
@@ -22,7 +22,7 @@ public class RotationRepository
         using var ctx = Ctx();
         return await ctx.Rotations
             .Include(r => r.Elements.OrderBy(e => e.Position))
-                .ThenInclude(e => e.Category!)
+                .ThenInclude(e => e.Category)
             .FirstOrDefaultAsync(r => r.Id == id);
     }
 

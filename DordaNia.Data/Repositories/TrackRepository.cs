@@ -32,7 +32,7 @@ namespace DordaNia.Data.Repositories
                 .ToListAsync();
         }
 
-        /// <summary>Birkaç alt tür aynı anda seçilince hepsinin parçaları.</summary>
+        /// <summary>The tracks of several subcategories selected at once.</summary>
         public async Task<List<Track>> GetByCategoryIdsAsync(IEnumerable<int> ids)
         {
             // Materialised once so the caller's sequence is enumerated a single time and the query
@@ -105,13 +105,13 @@ namespace DordaNia.Data.Repositories
             // SetValues copies every mapped scalar property, so the two lines below must stay
             // after it or the saved counts are lost.
             ctx.Entry(existing).CurrentValues.SetValues(track);
-            // PlayCount/LastPlayed yalnızca RecordPlayAsync ile değişir; tam Track nesnesiyle güncellemede korunur.
+            // PlayCount/LastPlayed change only through RecordPlayAsync; an update with a whole Track keeps them.
             existing.PlayCount = plays;
             existing.LastPlayed = lastPlayed;
             await ctx.SaveChangesAsync();
         }
 
-        /// <summary>Yalnızca bu parçanın çalma sayısını bir artırır ve son çalınma zamanını yazar.</summary>
+        /// <summary>Adds one to this track's play count alone and writes when it was last played.</summary>
         public async Task RecordPlayAsync(int trackId, DateTime playedAtUtc)
         {
             using var ctx = Ctx();
