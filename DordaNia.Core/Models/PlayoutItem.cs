@@ -157,7 +157,7 @@ namespace DordaNia.Core.Models
             // queue lookups by Id never match both.
             clone.Id = Guid.NewGuid();
             clone.Status = PlayoutStatus.Queued;
-            clone.StartedAt = default;
+            clone.StartedAt = DateTime.MinValue;
             clone.ActualDuration = TimeSpan.Zero;
             // Clearing ScheduledAt makes the replay an unscheduled entry instead of inheriting the
             // original slot time.

@@ -63,7 +63,7 @@ public static class AudioAnalyzer
         var blockEnergies = new List<double>(capacity: (int)(durationSec * 10) + 8);
         // This is the peak of the unfiltered samples at the file's own sample rate, with no
         // oversampling, so inter-sample peaks are not captured.
-        float truePeak = 0f;
+        float samplePeak = 0f;
 
         // Loudness block/hop in samples
         int blockSamples = (rate * BlockMs / 1000) * channels;
@@ -75,8 +75,8 @@ public static class AudioAnalyzer
 
         // Cue levels are measured on the unfiltered signal. For example, -51 dB becomes about
         // 0.0028 linear and -26 dB about 0.050.
-        float lCue = (float)Math.Pow(10.0, cueInDb / 20.0);
-        float rCue = (float)Math.Pow(10.0, cueOutDb / 20.0);
+        float cueInLevel = (float)Math.Pow(10.0, cueInDb / 20.0);
+        float cueOutLevel = (float)Math.Pow(10.0, cueOutDb / 20.0);
 
         // At 44.1 kHz a chunk is 2205 frames, or 0.05 s. The Max guards against rates below 20 Hz,
         // where the integer maths would yield zero.
@@ -84,28 +84,28 @@ public static class AudioAnalyzer
         float chunkSec = (float)chunkFrames / rate;
         var levels = new List<float>((int)(durationSec / (ChunkMs / 1000.0)) + 8);
 
-        var read = new float[chunkFrames * channels];
+        var raw = new float[chunkFrames * channels];
         var filtered = new float[chunkFrames * channels];
         int n;
-        while ((n = sampleProvider.Read(read, 0, read.Length)) > 0)
+        while ((n = sampleProvider.Read(raw, 0, raw.Length)) > 0)
         {
             ct.ThrowIfCancellationRequested();
             // Cue-point level
             float sumSq = 0f;
             // The final read may be short, so only the first n samples count. n is always above
             // zero inside the loop, so the division cannot be by zero.
-            for (int i = 0; i < n; i++) sumSq += read[i] * read[i];
+            for (int i = 0; i < n; i++) sumSq += raw[i] * raw[i];
             levels.Add((float)Math.Sqrt(sumSq / n));
 
             // Copy, then K-filter for loudness
-            Array.Copy(read, filtered, n);
+            Array.Copy(raw, filtered, n);
             kShelf.Process(filtered, n);
             kHp.Process(filtered, n);
 
             for (int i = 0; i < n; i++)
             {
-                float a = MathF.Abs(read[i]);
-                if (a > truePeak) truePeak = a;
+                float a = MathF.Abs(raw[i]);
+                if (a > samplePeak) samplePeak = a;
 
                 // The ring fills linearly until it reaches full size. After that each hop's worth
                 // of new samples completes another block.
@@ -128,7 +128,7 @@ public static class AudioAnalyzer
         // gates.
         double lufs = blockEnergies.Count > 0 ? GatedLoudness(blockEnergies) : double.NaN;
         // A silent track reports -144 dB, because the log of zero is undefined.
-        float peakDb = truePeak > 0 ? 20f * MathF.Log10(truePeak) : -144f;
+        float peakDb = samplePeak > 0 ? 20f * MathF.Log10(samplePeak) : -144f;
 
         // --- Cue point detection ---
         int minSilenceChunks = Math.Max(1, (int)Math.Ceiling(minSilSec / (ChunkMs / 1000f)));
@@ -136,22 +136,22 @@ public static class AudioAnalyzer
         float cueIn = 0f;
         for (int i = 0; i < levels.Count; i++)
         {
-            if (levels[i] < lCue) continue;
+            if (levels[i] < cueInLevel) continue;
             bool isRealCue = true;
             // The run includes chunk i itself, so the check needs i+1 through i+minSilenceChunks-1
             // to stay loud. A run cut short by the end of the list still counts as real.
             for (int j = i + 1; j < i + minSilenceChunks && j < levels.Count; j++)
-                if (levels[j] < lCue) { isRealCue = false; break; }
+                if (levels[j] < cueInLevel) { isRealCue = false; break; }
             if (isRealCue) { cueIn = i * chunkSec; break; }
         }
 
         float cueOut = durationSec;
         for (int i = levels.Count - 1; i >= 0; i--)
         {
-            if (levels[i] < rCue) continue;
+            if (levels[i] < cueOutLevel) continue;
             bool isRealCue = true;
             for (int j = i - 1; j > i - minSilenceChunks && j >= 0; j--)
-                if (levels[j] < rCue) { isRealCue = false; break; }
+                if (levels[j] < cueOutLevel) { isRealCue = false; break; }
             // Cue out is placed at the end of the loud chunk, not its start, and is clamped
             // because a short final chunk can overshoot the duration.
             if (isRealCue) { cueOut = Math.Min((i + 1) * chunkSec, durationSec); break; }

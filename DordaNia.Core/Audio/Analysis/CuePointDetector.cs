@@ -59,12 +59,11 @@ public static class CuePointDetector
             ct.ThrowIfCancellationRequested();
 
             // Root-mean-square level of the segment
-            float sumAbs = 0;
+            float sumSquares = 0;
             for (int i = 0; i < read; i++)
-                sumAbs += buf[i] * buf[i];
-            // The variable name says abs, but the value summed is squares. read is always above
-            // zero inside the loop.
-            float rms = (float)Math.Sqrt(sumAbs / read);
+                sumSquares += buf[i] * buf[i];
+            // read is always above zero inside the loop.
+            float rms = (float)Math.Sqrt(sumSquares / read);
             levels.Add(rms);
         }
 

@@ -10,7 +10,7 @@ public sealed class LevelMeterProvider : ISampleProvider
 {
     private readonly ISampleProvider _source;
     private readonly int _measureInterval; // frames between measurements
-    private int _samplesUntilMeasure;
+    private int _framesUntilMeasure;
     private float _peakLeft;
     private float _peakRight;
 
@@ -25,7 +25,7 @@ public sealed class LevelMeterProvider : ISampleProvider
         // This counts frames, not samples. At 44100 Hz a reading fires every 2205 frames, which is
         // about 20 per second.
         _measureInterval   = source.WaveFormat.SampleRate / 20; // 20 Hz
-        _samplesUntilMeasure = _measureInterval;
+        _framesUntilMeasure = _measureInterval;
     }
 
     public int Read(float[] buffer, int offset, int count)
@@ -42,7 +42,7 @@ public sealed class LevelMeterProvider : ISampleProvider
             if (l > _peakLeft)  _peakLeft  = l;
             if (r > _peakRight) _peakRight = r;
 
-            if (--_samplesUntilMeasure <= 0)
+            if (--_framesUntilMeasure <= 0)
             {
                 // Levels below 1e-7 (about -140 dBFS) are reported as -144 rather than passing
                 // zero to Log10, which would give -infinity.
@@ -53,7 +53,7 @@ public sealed class LevelMeterProvider : ISampleProvider
 
                 // Peaks reset after every reading, so each event covers only its own interval.
                 _peakLeft = _peakRight = 0f;
-                _samplesUntilMeasure = _measureInterval;
+                _framesUntilMeasure = _measureInterval;
             }
         }
 

@@ -41,16 +41,16 @@ public static class LufsAnalyzer
         float        peakLinear    = 0f;
 
         // At 48 kHz this gives 19200 frames per 400 ms block and 4800 frames per 100 ms step.
-        int blockSamples   = (int)(sampleRate * BlockMs / 1000.0);
-        int overlapSamples = (int)(sampleRate * OverlapMs / 1000.0);
+        int blockFrames   = (int)(sampleRate * BlockMs / 1000.0);
+        int overlapFrames = (int)(sampleRate * OverlapMs / 1000.0);
 
         // Interleaved buffers for reading and per-block accumulation
-        float[] readBuffer  = new float[blockSamples * channels];
-        float[] monoBlock   = new float[blockSamples * channels];
-        int     monoWritten = 0;
+        float[] readBuffer  = new float[blockFrames * channels];
+        float[] blockBuffer   = new float[blockFrames * channels];
+        int     blockWritten = 0;
 
         // K-weighting filter states (simple 2-stage biquad per channel)
-        var (pre1, pre2) = BuildKWeightingFilters(sampleRate, channels);
+        var (shelf, highPass) = BuildKWeightingFilters(sampleRate, channels);
 
         int read;
         while ((read = sampleProvider.Read(readBuffer, 0, readBuffer.Length)) > 0)
@@ -66,27 +66,27 @@ public static class LufsAnalyzer
 
             // Stage order is shelf then high-pass. Both filters keep per-channel state across
             // reads, so they must see the stream once, in sequence.
-            ApplyBiquad(pre1, readBuffer, read);
-            ApplyBiquad(pre2, readBuffer, read);
+            ApplyBiquad(shelf, readBuffer, read);
+            ApplyBiquad(highPass, readBuffer, read);
 
             // Accumulate into blocks
             for (int i = 0; i < read; i++)
             {
-                if (monoWritten < monoBlock.Length)
-                    monoBlock[monoWritten++] = readBuffer[i];
+                if (blockWritten < blockBuffer.Length)
+                    blockBuffer[blockWritten++] = readBuffer[i];
 
-                if (monoWritten == monoBlock.Length)
+                if (blockWritten == blockBuffer.Length)
                 {
-                    double energy = ComputeBlockEnergy(monoBlock, channels);
+                    double energy = ComputeBlockEnergy(blockBuffer, channels);
                     // Blocks that are completely silent are dropped before gating.
                     if (energy > 0) blockEnergies.Add(energy);
 
                     // Keep overlap samples
-                    int skip = overlapSamples * channels;
+                    int skip = overlapFrames * channels;
                     // Only the first 100 ms is discarded and 300 ms is carried over, so each new
                     // block starts 100 ms after the previous one.
-                    Array.Copy(monoBlock, skip, monoBlock, 0, monoBlock.Length - skip);
-                    monoWritten = monoBlock.Length - skip;
+                    Array.Copy(blockBuffer, skip, blockBuffer, 0, blockBuffer.Length - skip);
+                    blockWritten = blockBuffer.Length - skip;
                 }
             }
         }
@@ -158,7 +158,7 @@ public static class LufsAnalyzer
         double k   = Math.Tan(Math.PI * f0 / sampleRate);
         double k2  = k * k;
         double denom1 = 1 + k / Q1 + k2;
-        var pre1 = new BiquadFilter(channels,
+        var shelf = new BiquadFilter(channels,
             b0: (Vh + Vb * k / Q1 + k2) / denom1,
             b1: 2 * (k2 - Vh) / denom1,
             b2: (Vh - Vb * k / Q1 + k2) / denom1,
@@ -171,14 +171,14 @@ public static class LufsAnalyzer
         double k3   = Math.Tan(Math.PI * f1 / sampleRate);
         double k4   = k3 * k3;
         double d2   = k4 + k3 / Qrlb + 1;
-        var pre2 = new BiquadFilter(channels,
+        var highPass = new BiquadFilter(channels,
             b0: 1 / d2,
             b1: -2 / d2,
             b2: 1 / d2,
             a1: 2 * (k4 - 1) / d2,
             a2: (k4 - k3 / Qrlb + 1) / d2);
 
-        return (pre1, pre2);
+        return (shelf, highPass);
     }
 
     private static void ApplyBiquad(BiquadFilter f, float[] buf, int count)

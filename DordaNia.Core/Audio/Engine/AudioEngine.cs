@@ -145,7 +145,7 @@ public sealed class AudioEngine : IAudioEngine
 
         // Level-meter tap: push RMS/Peak to the UI after normalization is applied
         _meter = new LevelMeterProvider(chain);
-        _meter.LevelChanged += (_, args) => LevelChanged?.Invoke(this, new LevelMeterEventArgs(args.Item1, args.Item2));
+        _meter.LevelChanged += (_, args) => LevelChanged?.Invoke(this, new LevelMeterEventArgs(args.LeftDb, args.RightDb));
         chain = _meter;
 
         // VST / Studio Effects tap
@@ -187,14 +187,14 @@ public sealed class AudioEngine : IAudioEngine
         try { _fileReader.CurrentTime = position; } catch { /* Ignorar errores de búsqueda */ }
     }
 
-    private bool _naturallyEnded;
+    private bool _stopReported;
     private bool _started;
 
     private void OnPlaybackStopped(object? sender, StoppedEventArgs e)
     {
         // Set on any device stop, including Stop() or a device error, so DisposeCurrentStream does
         // not raise TrackEnded a second time.
-        _naturallyEnded = true;
+        _stopReported = true;
         if (_currentItem is not null)
             TrackEnded?.Invoke(this, new TrackEndedEventArgs(_currentItem));
     }
@@ -211,7 +211,7 @@ public sealed class AudioEngine : IAudioEngine
 
             // Item played, then changed/cleared before the device reported a stop → notify as if
             // it had ended, so listeners are not left waiting for a notification.
-            if (_currentItem is not null && _started && !_naturallyEnded)
+            if (_currentItem is not null && _started && !_stopReported)
                 TrackEnded?.Invoke(this, new TrackEndedEventArgs(_currentItem));
 
             lock (_releaseLock)
@@ -227,7 +227,7 @@ public sealed class AudioEngine : IAudioEngine
         _sampleChannel = null;
         _vstProvider = null;
         _currentItem = null;
-        _naturallyEnded = false;
+        _stopReported = false;
         _started = false;
     }
 

@@ -314,7 +314,7 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
                 {
                     CancelVideoTimer();
                     _videoTimer = new System.Threading.Timer(
-                        _ => OnVideoEnded(), null, TimeSpan.FromSeconds(VideoTriggerDelay(endIn)), System.Threading.Timeout.InfiniteTimeSpan);
+                        _ => OnVideoEnded(), null, TimeSpan.FromSeconds(VideoTriggerDelay(endIn)), Timeout.InfiniteTimeSpan);
                 }
             }
             return;
@@ -462,18 +462,18 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
 
         // Guardián del cambio de pista: si la pista superó su duración (o su
         // marca de mezcla) sin terminar, se fuerza el avance.
-        var tick = _nowPlaying;
-        float cueOutTick = tick?.CueOut ?? 0f;
+        var current = _nowPlaying;
+        float currentCueOut = current?.CueOut ?? 0f;
 
-        if (tick != null && tick.StartedAt > DateTime.MinValue && tick.Duration > TimeSpan.Zero)
+        if (current != null && current.StartedAt > DateTime.MinValue && current.Duration > TimeSpan.Zero)
         {
-            var cap = cueOutTick > 0 ? cueOutTick : tick.Duration.TotalSeconds;
+            var cap = currentCueOut > 0 ? currentCueOut : current.Duration.TotalSeconds;
             // Five seconds of grace past the mix mark or duration, measured on wall-clock time
             // since start less the time the item spent paused or was moved back.
-            var paused = tick == _pausedItem ? _pausedTime : TimeSpan.Zero;
-            if ((DateTime.Now - tick.StartedAt - paused).TotalSeconds > cap + 5)
+            var paused = current == _pausedItem ? _pausedTime : TimeSpan.Zero;
+            if ((DateTime.Now - current.StartedAt - paused).TotalSeconds > cap + 5)
             {
-                Diag($"Watchdog: «{tick.Title}» superó su duración sin terminar — forzando avance (cola={_queue.Count})");
+                Diag($"Watchdog: «{current.Title}» superó su duración sin terminar — forzando avance (cola={_queue.Count})");
                 if (PeekNext() != null)
                 {
                     // The forced advance goes through the normal crossfade path. If that path
@@ -484,10 +484,10 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
                 {
                     // With nothing left the item is closed by hand, because the stalled engine may
                     // never raise TrackEnded.
-                    tick.Status = PlayoutStatus.Played;
+                    current.Status = PlayoutStatus.Played;
                     _nowPlaying = null;
                     _isRunning = false;
-                    ItemCompleted?.Invoke(this, tick);
+                    ItemCompleted?.Invoke(this, current);
                 }
                 return;
             }
@@ -497,7 +497,7 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
         if (PeekNext() == null) return;
 
         // Sin marca de mezcla, solo canciones y publicidades cruzan al final del archivo.
-        if (!AllowsCrossfadeOut(tick?.Type, cueOutTick)) return;
+        if (!AllowsCrossfadeOut(current?.Type, currentCueOut)) return;
 
         var engine = ActiveEngine;
         var position = engine.Position;
@@ -512,16 +512,16 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
         if (total == TimeSpan.Zero) return;
 
         bool shouldCross;
-        if (cueOutTick > 0f)
+        if (currentCueOut > 0f)
         {
             // Con marca de mezcla: el crossfade arranca al llegar a la marca.
-            shouldCross = position.TotalSeconds >= cueOutTick;
+            shouldCross = position.TotalSeconds >= currentCueOut;
         }
         else
         {
             // Sin punto de mezcla: la pista se despide antes de su final con la
             // duración del crossfade configurada.
-            float effCross = GetEffectiveCrossfadeDuration(tick?.Type);
+            float effCross = GetEffectiveCrossfadeDuration(current?.Type);
             // A track no longer than the crossfade would cross from its first tick, so it is left
             // to end naturally.
             if (total.TotalSeconds <= effCross) return;
@@ -533,9 +533,9 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
 
         if (shouldCross)
         {
-            Diag(cueOutTick > 0f
-                ? $"Crossfade por punto de mezcla en «{tick?.Title}»: posición {position.TotalSeconds:F1}s ≥ mix {cueOutTick:F1}s"
-                : $"Crossfade por fin de archivo en «{tick?.Title}»: posición {position.TotalSeconds:F1}s de {total.TotalSeconds:F1}s");
+            Diag(currentCueOut > 0f
+                ? $"Crossfade por punto de mezcla en «{current?.Title}»: posición {position.TotalSeconds:F1}s ≥ mix {currentCueOut:F1}s"
+                : $"Crossfade por fin de archivo en «{current?.Title}»: posición {position.TotalSeconds:F1}s de {total.TotalSeconds:F1}s");
             StartCrossfadeAsync(engine);
         }
     }
@@ -601,7 +601,7 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
         CancelVideoTimer();
         _videoTimer = new System.Threading.Timer(
             _ => OnVideoEnded(), null, TimeSpan.FromSeconds(VideoTriggerDelay(totalSecs)),
-            System.Threading.Timeout.InfiniteTimeSpan);
+            Timeout.InfiniteTimeSpan);
     }
 
     /// <summary>Se invoca cuando el timer de video se dispara.</summary>
@@ -820,7 +820,7 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
                 _videoItem = nextItem;
                 _videoTimer = new System.Threading.Timer(
                     _ => OnVideoEnded(), null, TimeSpan.FromSeconds(VideoTriggerDelay(totalSecs)),
-                    System.Threading.Timeout.InfiniteTimeSpan);
+                    Timeout.InfiniteTimeSpan);
                 return;
             }
             // Swapped before loading, so a monitor tick during the await already treats the
@@ -842,7 +842,7 @@ public sealed class PlayoutEngine : IPlayoutEngine, IDisposable
             else
             {
                 // Reinicio del estado del VST antes de entregarle la pista entrante.
-                DordaNia.Core.Audio.DSP.VstPluginHost.ResetState();
+                VstPluginHost.ResetState();
                 incomingEngine.SetVstActive(true);
             }
 

@@ -173,7 +173,7 @@ internal sealed class AacEncoder : IDisposable
 
         // OUTPUT type BEFORE begin-stream — try the encoder's available templates in order
         // After SetInputType, GetOutputAvailableType(0, i) gives encoder variants
-        uint dataBytes = (uint)(_bitrate * 1000 / 8);
+        uint avgBytesPerSecond = (uint)(_bitrate * 1000 / 8);
         bool outputSet = false;
         int lastHr = 0;
         int tested = 0;
@@ -190,7 +190,7 @@ internal sealed class AacEncoder : IDisposable
             outputType.SetUINT32(MF_MT_AUDIO_BITS_PER_SAMPLE, BitsPerSample);
             outputType.SetUINT32(MF_MT_AUDIO_SAMPLES_PER_SECOND, (uint)_sampleRate);
             outputType.SetUINT32(MF_MT_AUDIO_NUM_CHANNELS, Channels);
-            outputType.SetUINT32(MF_MT_AUDIO_AVG_BYTES_PER_SECOND, dataBytes);
+            outputType.SetUINT32(MF_MT_AUDIO_AVG_BYTES_PER_SECOND, avgBytesPerSecond);
             // Payload type 1 makes the encoder output ADTS frames itself, so DrainOutput writes
             // its bytes without adding a header.
             outputType.SetUINT32(MF_MT_AAC_PAYLOAD_TYPE, 1); // ADTS
@@ -218,7 +218,7 @@ internal sealed class AacEncoder : IDisposable
         if (!outputSet)
             throw new InvalidOperationException(
                 $"No valid AAC output template found ({tested} tested, last hr=0x{lastHr:X8}, " +
-                $"sr={_sampleRate}, ch={Channels}, bps={dataBytes}, heAac={_heAac})");
+                $"sr={_sampleRate}, ch={Channels}, bps={avgBytesPerSecond}, heAac={_heAac})");
 
         // Begin streaming
         hr = _mft.ProcessMessage(MFT_MESSAGE_TYPE.MFT_MESSAGE_NOTIFY_BEGIN_STREAMING, nint.Zero);
@@ -247,7 +247,7 @@ internal sealed class AacEncoder : IDisposable
             // The copy length is counted in samples, two bytes each, so any number of input floats
             // splits cleanly across frames; a partial frame stays in _pcmAccum until later writes
             // fill it.
-            int toCopy = Math.Min(space / 2, span.Length - spanIdx); // /2 = bytes per sample
+            int toCopy = Math.Min(space / (BitsPerSample / 8), span.Length - spanIdx);
             for (int i = 0; i < toCopy; i++)
             {
                 float v = Math.Clamp(span[spanIdx++], -1f, 1f);

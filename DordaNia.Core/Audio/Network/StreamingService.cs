@@ -96,8 +96,7 @@ public sealed class StreamingService : IDisposable
             // ── 1. Determinar formato fuente ──────────────────────────────────────
             if (_isLineInput)
             {
-                var deviceId = server.AudioDeviceId;
-                _lineCapture  = BuildWasapiCapture(deviceId);
+                _lineCapture  = BuildWasapiCapture(server.AudioDeviceId);
                 _captureFormat = _lineCapture.WaveFormat;
             }
             else
@@ -290,10 +289,10 @@ public sealed class StreamingService : IDisposable
     private void EncodeLoop(CancellationToken ct)
     {
         // 882 interleaved floats make 441 stereo frames, which is 10 ms at 44100 Hz.
-        const int         frames    = 882;
-        float[]           floatBuf  = new float[frames];
-        byte[]            byteBuf   = new byte[frames * 4];
-        int               silence   = 0;
+        const int         blockSamples = 882;
+        float[]           floatBuf  = new float[blockSamples];
+        byte[]            byteBuf   = new byte[blockSamples * 4];
+        int               emptyReads = 0;
 
         try
         {
@@ -312,12 +311,12 @@ public sealed class StreamingService : IDisposable
                     // After 40 consecutive empty reads (at least 200 ms with the 5 ms sleeps), one
                     // block of silence is encoded. The server then keeps receiving data while the
                     // source is quiet.
-                    if (++silence < 40) continue;
-                    silence = 0;
+                    if (++emptyReads < 40) continue;
+                    emptyReads = 0;
                     Array.Clear(floatBuf, 0, floatBuf.Length);
                     read = floatBuf.Length;
                 }
-                else { silence = 0; }
+                else { emptyReads = 0; }
 
                 // float32 → bytes (sin unsafe — copia bulk directa)
                 Buffer.BlockCopy(floatBuf, 0, byteBuf, 0, read * sizeof(float));
@@ -371,6 +370,8 @@ public sealed class StreamingService : IDisposable
         };
     }
 
+    #endregion
+
     // ─────────────────────────────────────────────────────────────────────────────
     #region Audio chain + Encoder
 
@@ -420,8 +421,8 @@ public sealed class StreamingService : IDisposable
         }
 
         // MP3 y demás formatos. Usamos IeeeFloat 32-bit (canal estéreo a _encoderSampleRate) para LAME NuGet.
-        var fmt2 = WaveFormat.CreateIeeeFloatWaveFormat(_encoderSampleRate, 2);
-        _mp3Writer = new LameMP3FileWriter(_netStream!, fmt2, server.Bitrate);
+        var floatFormat = WaveFormat.CreateIeeeFloatWaveFormat(_encoderSampleRate, 2);
+        _mp3Writer = new LameMP3FileWriter(_netStream!, floatFormat, server.Bitrate);
     }
 
     #endregion
@@ -594,6 +595,4 @@ public sealed class StreamingService : IDisposable
     #endregion
 
     public void Dispose() => Stop();
-
-    #endregion
 }

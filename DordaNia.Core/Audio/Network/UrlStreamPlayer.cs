@@ -75,7 +75,7 @@ public sealed class UrlStreamPlayer : IDisposable
     private async Task<bool> TryMp3Async(string url, CancellationToken token)
     {
         // Lee el primer frame para determinar sample rate / canales
-        System.IO.Stream networkStream;
+        Stream networkStream;
         Mp3Frame? firstFrame;
         WaveFormat pcmFormat;
 
@@ -135,7 +135,7 @@ public sealed class UrlStreamPlayer : IDisposable
     }
 
     private void Mp3DecodeLoop(
-        System.IO.Stream networkStream,
+        Stream networkStream,
         Mp3Frame currentFrame,
         WaveFormat pcmFormat,
         BufferedWaveProvider buffer,
@@ -156,7 +156,7 @@ public sealed class UrlStreamPlayer : IDisposable
             while (buffer.BufferedDuration > TimeSpan.FromSeconds(5) &&
                    !token.IsCancellationRequested)
             {
-                System.Threading.Thread.Sleep(100);
+                Thread.Sleep(100);
             }
 
             if (token.IsCancellationRequested) break;
