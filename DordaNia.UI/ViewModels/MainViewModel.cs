@@ -46,14 +46,14 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
             {
                 // CommercialBlockId is text. A value that does not parse as an integer is logged
                 // with a null block id rather than failing.
-                int? cbId = int.TryParse(item.CommercialBlockId, out int ci) ? ci : (int?)null;
-                _ = _logRepo.LogPlayAsync(item.AdvertisementId.Value, cbId);
+                int? blockId = int.TryParse(item.CommercialBlockId, out int parsed) ? parsed : null;
+                _ = _logRepo.LogPlayAsync(item.AdvertisementId.Value, blockId);
             }
 
             // ── Fin de playlist ───────────────────────────────────────────────
             if (item.PlaylistId.HasValue)
             {
-                int pid = item.PlaylistId.Value;
+                int playlistId = item.PlaylistId.Value;
                 // Only music tracks go into AutoDJ history; a missing TrackId is stored as 0.
                 if (item.Type == PlayoutItemType.Track)
                     _autoDjHistory.Add((item.TrackId ?? 0, item.Artist, item.Title, DateTime.Now));
@@ -62,11 +62,11 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
                 var nowPlaying = _playout.NowPlaying;
                 // With nothing on air, this counts as "another item playing", so the playlist can
                 // be considered finished.
-                bool otherPlaying = nowPlaying == null || nowPlaying.PlaylistId != pid;
+                bool otherPlaying = nowPlaying == null || nowPlaying.PlaylistId != playlistId;
                 // The playlist ends only when nothing is on air from it and no item of it remains
                 // in the queue. Example: the last item of playlist 7 finishes and the queue holds
-                // no pid 7, so the end is reported once.
-                if (otherPlaying && !_playout.Queue.Any(q => q.PlaylistId == pid))
+                // no item of playlist 7, so the end is reported once.
+                if (otherPlaying && !_playout.Queue.Any(q => q.PlaylistId == playlistId))
                 {
                     AddLog(IsAutoDjMode
                         ? $"■ Playlist \"{_activePlaylistName}\" finalizada — AutoDJ retoma la programación"
@@ -129,9 +129,9 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
                     t.Artist.ToLower().Contains(search)).ToList();
             if (_activeCategory != null)
             {
-                CategoryType? typeFilter = _activeCategory.Type;
+                var typeFilter = _activeCategory.Type;
                 // Tracks with no category never match an active category filter.
-                tracks = tracks.Where(t => t.Category?.Type == typeFilter.Value).ToList();
+                tracks = tracks.Where(t => t.Category?.Type == typeFilter).ToList();
             }
 
             await Application.Current.Dispatcher.InvokeAsync(() =>
@@ -175,7 +175,7 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
             Application.Current.Dispatcher.Invoke(() =>
             {
                 // Canal ya detenido a mano — nada que hacer.
-                if (!_mixChannels.Any(c => c.Item1 == wave)) return;
+                if (!_mixChannels.Any(c => c.Wave == wave)) return;
                 // While loop is on, the same reader rewinds and replays instead of being released.
                 if (LoopCartActive)
                 {
@@ -188,7 +188,7 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
                 reader.Dispose();
                 // A button can have several channels open at once. It shows as stopped only when
                 // its last channel ends.
-                if (!_mixChannels.Any(c => c.Item3 == btn))
+                if (!_mixChannels.Any(c => c.Button == btn))
                     btn.IsPlaying = false;
             });
         wave.Play();
@@ -239,7 +239,7 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
                         pos++;
                     }
                     RemovePostBlockJingle(items.Count);
-                    RefreshQueueEndTimes();
+                    RefreshQueueStartTimes();
                     if (_playout.IsRunning)
                     {
                         // Skipping the current item makes the first commercial of the block play
@@ -272,7 +272,7 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
                         pos++;
                     }
                     RemovePostBlockJingle(captured.Count);
-                    RefreshQueueEndTimes();
+                    RefreshQueueStartTimes();
                     double remaining = GetCurrentSongRemainingSeconds();
 
                     if (!_playout.IsRunning)
@@ -301,13 +301,13 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
                     StatusText = $"Bloque \"{blockName}\" — espera fin de canción ({eta})";
 
                     // Timer de seguridad: si el bloque sigue sin arrancar, se fuerza.
-                    var dt = new DispatcherTimer { Interval = TimeSpan.FromSeconds(Math.Max(maxWaitSec, remaining + 10)) };
+                    var safetyTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(Math.Max(maxWaitSec, remaining + 10)) };
                     // The tick stops itself first so it runs at most once. It acts only while some
                     // captured item is still queued and none of them is on air; if the block
                     // already started or was removed, it does nothing.
-                    dt.Tick += (_, _) =>
+                    safetyTimer.Tick += (_, _) =>
                     {
-                        dt.Stop();
+                        safetyTimer.Stop();
                         Guid nowId = _playout.NowPlaying?.Id ?? Guid.Empty;
                         bool pending = _playout.Queue.Any(q => capturedIds.Contains(q.Id));
                         if (!capturedIds.Contains(nowId) && pending)
@@ -322,7 +322,7 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
                             _playout.Start();
                         }
                     };
-                    dt.Start();
+                    safetyTimer.Start();
                 });
             }
         }
@@ -340,10 +340,10 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
         // Priority is a date-specific rotation, then the active schedule block for this weekday
         // and time, then the first rotation that has elements. Rotations without elements are
         // passed over.
-        var fd = await _fdRepo.GetByDateAsync(now.Date);
-        if (fd?.RotationId != null)
+        var forcedDay = await _fdRepo.GetByDateAsync(now.Date);
+        if (forcedDay?.RotationId != null)
         {
-            var r = await _rotRepo.GetByIdAsync(fd.RotationId.Value);
+            var r = await _rotRepo.GetByIdAsync(forcedDay.RotationId.Value);
             // -1 means the rotation did not come from a schedule block.
             if (r?.Elements.Count > 0) return (r, -1);
         }

@@ -45,9 +45,9 @@ public class QueueItemViewModel : INotifyPropertyChanged
             // editor's two choices); no override yields an empty string.
             return Item.QueueSweeperOverride switch
             {
-                DordaNia.Core.Models.IntroSweeperMode.Default => "🎙 Sweeper en la intro",
-                DordaNia.Core.Models.IntroSweeperMode.OutroOnly => "🎙 Sweeper antes de la intro",
-                DordaNia.Core.Models.IntroSweeperMode.None => "Sin sweeper en la intro",
+                IntroSweeperMode.Default => "🎙 Sweeper en la intro",
+                IntroSweeperMode.OutroOnly => "🎙 Sweeper antes de la intro",
+                IntroSweeperMode.None => "Sin sweeper en la intro",
                 _ => ""
             };
         }

@@ -4,7 +4,6 @@ using DordaNia.Core.Models;
 using DordaNia.Data.Repositories;
 using DordaNia.UI.Services;
 using DordaNia.UI.Views.Dialogs;
-using MessageBox = System.Windows.MessageBox;
 
 namespace DordaNia.UI.ViewModels;
 

@@ -31,7 +31,7 @@ public sealed class WaveformEditorViewModel : BaseViewModel, IWaveformEditorVm
 
     public float ActualDuration
     {
-        get => _actualDuration > 0 ? (float)_actualDuration : (float)Duration;
+        get => _actualDuration > 0 ? _actualDuration : (float)Duration;
         set => _actualDuration = value;
     }
     private float _actualDuration;

@@ -10,8 +10,6 @@ using Microsoft.Win32;
 using MahApps.Metro.Controls;
 using DordaNia.Core.Models;
 using DordaNia.UI.ViewModels.CommercialManager;
-using DordaNia.UI.Views;
-
 namespace DordaNia.UI.Views;
 
 public partial class CommercialManagerWindow : MetroWindow
@@ -62,7 +60,7 @@ public partial class CommercialManagerWindow : MetroWindow
 
         // Called by the view model on import; a null return means the user cancelled and the
         // import should not proceed.
-        vm.AskClientNameCallback = suggestion => AskClientName(suggestion);
+        vm.AskClientNameCallback = AskClientName;
     }
 
     private string? AskClientName(string suggestion)
@@ -81,7 +79,7 @@ public partial class CommercialManagerWindow : MetroWindow
 
         var existingClients = _vm.Clients
             .Select(c => c.Name)
-            .Where(n => n != "Todos los clientes")
+            .Where(n => n != CommercialManagerViewModel.AllClients)
             .ToList();
 
         var panel = new StackPanel { Margin = new Thickness(16) };
@@ -101,7 +99,7 @@ public partial class CommercialManagerWindow : MetroWindow
             Text         = suggestion,
             ItemsSource  = existingClients,
             Background   = new SolidColorBrush(Color.FromRgb(0x33, 0x33, 0x33)),
-            Foreground   = System.Windows.Media.Brushes.White,
+            Foreground   = Brushes.White,
             BorderBrush  = new SolidColorBrush(Color.FromRgb(0x4A, 0x4A, 0x4A)),
             FontSize     = 13,
             Height       = 32,
@@ -111,8 +109,8 @@ public partial class CommercialManagerWindow : MetroWindow
 
         var btnPanel = new StackPanel
         {
-            Orientation         = System.Windows.Controls.Orientation.Horizontal,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Right
+            Orientation         = Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Right
         };
 
         // Closing through the title bar or Cancel leaves this false, which is how cancel is told
@@ -125,7 +123,7 @@ public partial class CommercialManagerWindow : MetroWindow
             Width            = 90,
             Height           = 30,
             Background       = new SolidColorBrush(Color.FromRgb(0xE6, 0x51, 0x00)),
-            Foreground       = System.Windows.Media.Brushes.White,
+            Foreground       = Brushes.White,
             BorderThickness  = new Thickness(0),
             Margin           = new Thickness(0, 0, 8, 0)
         };
@@ -137,7 +135,7 @@ public partial class CommercialManagerWindow : MetroWindow
             Width            = 80,
             Height           = 30,
             Background       = new SolidColorBrush(Color.FromRgb(0x42, 0x42, 0x42)),
-            Foreground       = System.Windows.Media.Brushes.White,
+            Foreground       = Brushes.White,
             BorderThickness  = new Thickness(0)
         };
         cancelBtn.Click += (_, _) => dlg.Close();

@@ -10,22 +10,8 @@ using Microsoft.Win32;
 using NAudio.Wave;
 using DordaNia.Core.Models;
 using DordaNia.UI.ViewModels;
-using MColor     = System.Windows.Media.Color;
-using MColors    = System.Windows.Media.Colors;
-using MPoint     = System.Windows.Point;
-using MRect      = System.Windows.Rect;
-using MBrushes   = System.Windows.Media.Brushes;
-using MKey       = System.Windows.Input.Key;
-using MMouseButton = System.Windows.Input.MouseButton;
-using UserControl = System.Windows.Controls.UserControl;
-using Button      = System.Windows.Controls.Button;
-using Brush       = System.Windows.Media.Brush;
-using MouseEventArgs      = System.Windows.Input.MouseEventArgs;
-using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
-using MouseWheelEventArgs  = System.Windows.Input.MouseWheelEventArgs;
 using ScrollBar      = System.Windows.Controls.Primitives.ScrollBar;
 using ScrollEventArgs = System.Windows.Controls.Primitives.ScrollEventArgs;
-using Panel       = System.Windows.Controls.Panel;
 
 namespace DordaNia.UI.Views;
 
@@ -115,15 +101,16 @@ public partial class WaveformEditorWindow : Window
         float duration = (float)reader.TotalTime.TotalSeconds;
         int   channels = reader.WaveFormat.Channels;
 
-        // Each bucket covers spp frames, so at 44100 Hz spp is 147 and one bucket is 1/300 s.
+        // Each bucket covers framesPerBucket frames, so at 44100 Hz that is 147 and one bucket is
+        // 1/300 s.
         // Below 300 Hz the integer division gives 0, and Max keeps it at 1.
-        int spp           = Math.Max(1, reader.WaveFormat.SampleRate / BucketsPerSecond);
+        int framesPerBucket = Math.Max(1, reader.WaveFormat.SampleRate / BucketsPerSecond);
         // The frame count comes from the byte length, divided by bytes per sample times channels.
         // For 16-bit stereo that is 2 * 2 = 4 bytes per frame.
-        long totalSamples = reader.Length / (reader.WaveFormat.BitsPerSample / 8 * channels);
+        long totalFrames = reader.Length / (reader.WaveFormat.BitsPerSample / 8 * channels);
         // This is a ceiling division, so a short final bucket still gets a slot. A 1000-frame file
-        // at spp 147 gives 7 buckets.
-        int  buckets      = (int)Math.Max(1, (totalSamples + spp - 1) / spp);
+        // at framesPerBucket 147 gives 7 buckets.
+        int  buckets      = (int)Math.Max(1, (totalFrames + framesPerBucket - 1) / framesPerBucket);
 
         var mins = new float[buckets];
         var maxs = new float[buckets];
@@ -131,7 +118,7 @@ public partial class WaveformEditorWindow : Window
 
         // The buffer holds 64 whole buckets of interleaved samples, so each read rarely splits a
         // frame.
-        var chunk    = new float[spp * channels * 64];
+        var chunk    = new float[framesPerBucket * channels * 64];
         int bucket   = 0, inBucket = 0;
         // Min and max start at 0, not at the first sample. A bucket that is all positive therefore
         // still reports min 0, and the drawn peak always reaches the centre line.
@@ -154,7 +141,7 @@ public partial class WaveformEditorWindow : Window
                     curSumSq += v * v;
                 }
 
-                if (++inBucket == spp)
+                if (++inBucket == framesPerBucket)
                 {
                     mins[bucket] = curMin;
                     maxs[bucket] = curMax;
@@ -169,8 +156,8 @@ public partial class WaveformEditorWindow : Window
             }
         }
 
-        // This flushes the short last bucket, which holds fewer than spp frames. Its RMS divides
-        // by the real count, so it is not diluted.
+        // This flushes the short last bucket, which holds fewer than framesPerBucket frames. Its
+        // RMS divides by the real count, so it is not diluted.
         if (inBucket > 0 && bucket < buckets)
         {
             mins[bucket] = curMin;
@@ -297,7 +284,7 @@ public partial class WaveformEditorWindow : Window
         int height = Math.Max(1, (int)Math.Round(WaveformGrid.ActualHeight * dpi.DpiScaleY));
 
         int total  = _waveMax.Length;
-        double startB = _scrollOffset * total;
+        double startBucket = _scrollOffset * total;
         // For example, 60000 buckets at zoom 2 across 1000 pixels gives 30 buckets per pixel.
         double bucketsPerPixel = (total / _zoomFactor) / width;
         double mid  = (height - 1) / 2.0;
@@ -323,18 +310,18 @@ public partial class WaveformEditorWindow : Window
 
         for (int x = 0; x < width; x++)
         {
-            int b = (int)Math.Floor(startB + x * bucketsPerPixel);
-            int o = (int)Math.Floor(startB + (x + 1) * bucketsPerPixel);
+            int firstBucket = (int)Math.Floor(startBucket + x * bucketsPerPixel);
+            int endBucket = (int)Math.Floor(startBucket + (x + 1) * bucketsPerPixel);
             // When zoomed far in a pixel covers less than one bucket, and this forces at least one
             // bucket so the bar is not blank.
-            if (o <= b) o = b + 1;
+            if (endBucket <= firstBucket) endBucket = firstBucket + 1;
             // Columns past the file end keep the background colour.
-            if (b >= total) break;
-            b = Math.Max(0, b); o = Math.Min(total, o);
+            if (firstBucket >= total) break;
+            firstBucket = Math.Max(0, firstBucket); endBucket = Math.Min(total, endBucket);
 
             float mn = 0f, mx = 0f;
             double sumSq = 0;
-            for (int k = b; k < o; k++)
+            for (int k = firstBucket; k < endBucket; k++)
             {
                 if (_waveMin[k] < mn) mn = _waveMin[k];
                 if (_waveMax[k] > mx) mx = _waveMax[k];
@@ -343,15 +330,15 @@ public partial class WaveformEditorWindow : Window
             // RMS values are combined by squaring and averaging, not by averaging the RMS values
             // directly. This keeps the result equal to the RMS of the pooled samples when buckets
             // are the same size.
-            float rms = (float)Math.Sqrt(sumSq / (o - b));
+            float rms = (float)Math.Sqrt(sumSq / (endBucket - firstBucket));
 
             // Peaks are clamped to ±1, so clipped audio never draws outside the 94 % band.
             FillSpan(pix, stride, height, x, mid - Math.Min(1f,  mx) * half, mid - Math.Max(-1f, mn) * half, WavePeak, WavePeakHi);
 
             // The RMS bar is capped at the peak height, so the light core never pokes out of the
             // peak bar.
-            double rh = Math.Min(rms, Math.Max(mx, -mn)) * half;
-            FillSpan(pix, stride, height, x, mid - rh, mid + rh, WaveRms, WaveRms);
+            double rmsHalf = Math.Min(rms, Math.Max(mx, -mn)) * half;
+            FillSpan(pix, stride, height, x, mid - rmsHalf, mid + rmsHalf, WaveRms, WaveRms);
         }
 
         int midY = (int)Math.Round(mid);
@@ -389,7 +376,7 @@ public partial class WaveformEditorWindow : Window
         {
             // Cov is how much of pixel row y the span covers. Partial rows are blended with what
             // is beneath for anti-aliasing.
-            double cov = Math.Min(y + 1.0, bottom) - Math.Max((double)y, top);
+            double cov = Math.Min(y + 1.0, bottom) - Math.Max(y, top);
             if (cov <= 0) continue;
             double dist = half > 0 ? Math.Abs(y + 0.5 - mid) / half : 0;
             // The colour stays flat in the inner 60 % and fades to the edge colour over the outer
@@ -539,14 +526,14 @@ public partial class WaveformEditorWindow : Window
         const double hit = 10;
         // Alt overrides hit-testing, so the intro can be placed even on top of another marker.
         // After that, the order decides which marker wins when markers overlap.
-        if (_vm.SupportsIntro && (Keyboard.IsKeyDown(MKey.LeftAlt) || Keyboard.IsKeyDown(MKey.RightAlt)))
+        if (_vm.SupportsIntro && (Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt)))
             _dragging = DragTarget.Intro;
         else if (_vm.SupportsIntro && Math.Abs(mouseX - introX) < hit) _dragging = DragTarget.Intro;
         else if (Math.Abs(mouseX - endX) < hit) _dragging = DragTarget.End;
         else if (Math.Abs(mouseX - outX) < hit) _dragging = DragTarget.CueOut;
         else if (Math.Abs(mouseX - inX)  < hit) _dragging = DragTarget.CueIn;
-        else if (Keyboard.IsKeyDown(MKey.LeftCtrl) || Keyboard.IsKeyDown(MKey.RightCtrl)) _dragging = DragTarget.CueIn;
-        else if (Keyboard.IsKeyDown(MKey.LeftShift) || Keyboard.IsKeyDown(MKey.RightShift)) _dragging = DragTarget.End;
+        else if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl)) _dragging = DragTarget.CueIn;
+        else if (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift)) _dragging = DragTarget.End;
         else _dragging = DragTarget.CueOut;
 
         // Capture keeps MouseMove and MouseUp coming while the drag leaves the grid.
@@ -583,13 +570,13 @@ public partial class WaveformEditorWindow : Window
     private void WaveformGrid_MouseWheel(object sender, MouseWheelEventArgs e)
     {
         double mouseNorm = e.GetPosition(WaveformGrid).X / Math.Max(1, WaveformGrid.ActualWidth);
-        double oldF = _zoomFactor;
+        double oldZoom = _zoomFactor;
         _zoomFactor = e.Delta > 0
             ? Math.Min(50.0, _zoomFactor * 1.35)
             : Math.Max(1.0,  _zoomFactor / 1.35);
         // This keeps the time under the cursor fixed. Zooming from 1 to 1.35 with the mouse at 0.5
         // moves the offset by 0.5 * (1 - 0.741) ≈ 0.13.
-        _scrollOffset += mouseNorm * (1.0 / oldF - 1.0 / _zoomFactor);
+        _scrollOffset += mouseNorm * (1.0 / oldZoom - 1.0 / _zoomFactor);
         _scrollOffset = Math.Clamp(_scrollOffset, 0, Math.Max(0, 1.0 - 1.0 / _zoomFactor));
         if (_waveformReady) RenderWaveform(); else UpdateMarkerGeometry();
         e.Handled = true;
@@ -618,11 +605,11 @@ public partial class WaveformEditorWindow : Window
             _vm.CueIn = time;
         else if (_dragging == DragTarget.CueOut)
         {
-            float oldCO    = _vm.CueOut;
+            float oldCueOut = _vm.CueOut;
             // Dragging CueOut keeps the end point fixed, so the fade grows or shrinks. With no
             // CueOut yet, the end is placed at the new point plus the existing fade, or 2.5 s when
             // the fade is 0.1 s or less.
-            float oldEnd   = oldCO > 0 ? oldCO + _vm.FadeOut : time + (_vm.FadeOut > 0.1f ? _vm.FadeOut : 2.5f);
+            float oldEnd   = oldCueOut > 0 ? oldCueOut + _vm.FadeOut : time + (_vm.FadeOut > 0.1f ? _vm.FadeOut : 2.5f);
             _vm.CueOut     = time;
             // A CueOut moved past the old end gives a fade of 0, not a negative one.
             _vm.FadeOut    = Math.Max(0f, oldEnd - time);
@@ -674,7 +661,7 @@ public partial class WaveformEditorWindow : Window
         {
             StopPreview();
             StatusBlock.Text = "Error al reproducir: " + ex.Message;
-            StatusBlock.Foreground = MBrushes.Red;
+            StatusBlock.Foreground = Brushes.Red;
         }
     }
 
@@ -766,19 +753,19 @@ public partial class WaveformEditorWindow : Window
     {
         SaveBtn.IsEnabled = false;
         StatusBlock.Text = "Guardando…";
-        StatusBlock.Foreground = MBrushes.Gray;
+        StatusBlock.Foreground = Brushes.Gray;
         await _vm.SaveAsync();
         // Success is judged only by whether the view model's StatusMessage starts with "Error".
         bool ok = !_vm.StatusMessage.StartsWith("Error");
         StatusBlock.Text = ok ? "✔ Guardado" : _vm.StatusMessage;
-        StatusBlock.Foreground = ok ? MBrushes.LightGreen : MBrushes.Red;
+        StatusBlock.Foreground = ok ? Brushes.LightGreen : Brushes.Red;
         SaveBtn.IsEnabled = true;
     }
 
     // ── Drag / Close ──────────────────────────────────────────
 
     private void TitleBar_MouseDown(object sender, MouseButtonEventArgs e)
-        { if (e.ChangedButton == MMouseButton.Left) DragMove(); }
+        { if (e.ChangedButton == MouseButton.Left) DragMove(); }
 
     private void Close_Click(object sender, RoutedEventArgs e) { StopPreview(); Close(); }
 
@@ -788,7 +775,7 @@ public partial class WaveformEditorWindow : Window
 
     private async void AutoDetect_Click(object sender, RoutedEventArgs e)
     {
-        if (!_waveformReady || !System.IO.File.Exists(_vm.FilePath)) return;
+        if (!_waveformReady || !File.Exists(_vm.FilePath)) return;
 
         // Unparsable threshold text falls back to fixed dB defaults.
         if (!double.TryParse(StartThreshBox.Text, out double startDb)) startDb = -25;
@@ -797,7 +784,7 @@ public partial class WaveformEditorWindow : Window
 
         AutoDetectBtn.IsEnabled = false;
         StatusBlock.Text = "Analizando audio…";
-        StatusBlock.Foreground = MBrushes.Gray;
+        StatusBlock.Foreground = Brushes.Gray;
 
         try
         {
@@ -822,16 +809,16 @@ public partial class WaveformEditorWindow : Window
             RefreshDisplays();
             UpdateMarkerGeometry();
             StatusBlock.Text = "Guardando…";
-            StatusBlock.Foreground = MBrushes.Gray;
+            StatusBlock.Foreground = Brushes.Gray;
             await _vm.SaveAsync();
             bool ok = !_vm.StatusMessage.StartsWith("Error");
             StatusBlock.Text = ok ? "✔ Detectado y guardado" : "Detectado — " + _vm.StatusMessage;
-            StatusBlock.Foreground = ok ? MBrushes.LightGreen : MBrushes.OrangeRed;
+            StatusBlock.Foreground = ok ? Brushes.LightGreen : Brushes.OrangeRed;
         }
         catch (Exception ex)
         {
             StatusBlock.Text = "Error al detectar: " + ex.Message;
-            StatusBlock.Foreground = MBrushes.Red;
+            StatusBlock.Foreground = Brushes.Red;
         }
         finally
         {

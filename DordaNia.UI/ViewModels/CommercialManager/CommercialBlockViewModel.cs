@@ -51,7 +51,7 @@ public class CommercialBlockViewModel : BaseViewModel
             if (flags == DaysOfWeekFlags.Weekdays)  return "Lun–Vie";
             if (flags == DaysOfWeekFlags.Weekend)   return "Sáb–Dom";
 
-            var names = new System.Collections.Generic.List<string>();
+            var names = new List<string>();
             if (flags.HasFlag(DaysOfWeekFlags.Monday))    names.Add("Lun");
             if (flags.HasFlag(DaysOfWeekFlags.Tuesday))   names.Add("Mar");
             if (flags.HasFlag(DaysOfWeekFlags.Wednesday)) names.Add("Mié");

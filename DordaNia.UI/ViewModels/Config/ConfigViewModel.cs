@@ -67,8 +67,8 @@ public sealed class ConfigViewModel : BaseViewModel
         Servers    = new(_config.EncoderServers.Select(s => new EncoderServerViewModel(s)));
         StreamUrls = new(_config.StreamUrls.Select(e => new StreamUrlViewModel(e)));
 
-        // WaveOut.DeviceCount/GetCapabilities sit in NAudio.WinForms, which is not served; these are
-        // the WinMM calls they make.
+        // WaveOut.DeviceCount/GetCapabilities sit in NAudio.WinForms, which this build does not
+        // reference; these are the WinMM calls they make.
         for (int i = 0; i < WaveInterop.waveOutGetNumDevs(); i++)
         {
             WaveInterop.waveOutGetDevCaps(i, out var caps, Marshal.SizeOf<WaveOutCapabilities>());

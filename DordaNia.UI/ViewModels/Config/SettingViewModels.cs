@@ -20,7 +20,7 @@ public record AudioDeviceItem(int Index, string Name)
     public override string ToString() => Name;
 }
 
-/// <summary>Untuk selektor perangkat WASAPI.</summary>
+/// <summary>For the WASAPI device picker.</summary>
 public record WasapiDeviceItem(string Id, string Name)
 {
     public override string ToString() => Name;
@@ -42,7 +42,7 @@ public sealed class StreamUrlViewModel : BaseViewModel
     public string Name       { get => _entry.Name;       set { _entry.Name = value;        OnPropertyChanged(nameof(Name)); } }
     public string Url        { get => _entry.Url;        set { _entry.Url = value;         OnPropertyChanged(nameof(Url)); } }
 
-    /// <summary>Pertahankan string Date lama, juga sediakan DateValue untuk DatePicker.</summary>
+    /// <summary>Keeps the Date string as stored, and offers DateValue for the DatePicker.</summary>
     public string Date       { get => _entry.Date;       set { _entry.Date = value;        OnPropertyChanged(nameof(Date)); OnPropertyChanged(nameof(IsRecurring)); OnPropertyChanged(nameof(DateValue)); } }
 
     public DateTime? DateValue
@@ -128,7 +128,7 @@ public sealed class EncoderServerViewModel : BaseViewModel
     public string Description    { get => _server.Description;    set { _server.Description = value;    OnPropertyChanged(nameof(Description)); } }
 
     /// <summary>
-    /// Sumber audio PC yang dikirim ke stream encoder (loopback/line-in).
+    /// The PC audio source sent to the stream encoder (loopback/line-in).
     /// </summary>
     public AudioSourceType AudioSource
     {
@@ -137,14 +137,14 @@ public sealed class EncoderServerViewModel : BaseViewModel
         set { _server.AudioSource = value; OnPropertyChanged(nameof(AudioSource)); OnPropertyChanged(nameof(IsLineInput)); }
     }
 
-    /// <summary>Device ID dari sumber audio.</summary>
+    /// <summary>Device ID of the audio source.</summary>
     public string? AudioDeviceId
     {
         get => _server.AudioDeviceId;
         set { _server.AudioDeviceId = value; OnPropertyChanged(nameof(AudioDeviceId)); }
     }
 
-    /// <summary>Kirim metadata ICY StreamTitle ke server stream.</summary>
+    /// <summary>Sends ICY StreamTitle metadata to the stream server.</summary>
     public bool SendIcyMetadata
     {
         get => _server.SendIcyMetadata;

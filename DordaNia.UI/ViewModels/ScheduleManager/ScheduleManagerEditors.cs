@@ -206,7 +206,7 @@ public class ElemTypeItem {
 }
 
 // ═══════════════════════════════════════════════════════════════
-//  ElemSEARCH RESULT VM
+//  ELEMENT SEARCH RESULT VM
 // ═══════════════════════════════════════════════════════════════
 public class ElemSearchResultVm {
     public string FilePath   { get; init; } = "";

@@ -135,7 +135,7 @@ public sealed partial class MainViewModel
     {
         _playout.Enqueue(item);
         Queue.Add(new QueueItemViewModel(item));
-        RefreshQueueEndTimes();
+        RefreshQueueStartTimes();
     }
 
     private void RemoveFromQueue(QueueItemViewModel? row)
@@ -145,7 +145,7 @@ public sealed partial class MainViewModel
         if (index < 0) return;
         _playout.RemoveAt(index);
         Queue.RemoveAt(index);
-        RefreshQueueEndTimes();
+        RefreshQueueStartTimes();
     }
 
     /// <summary>Quita de la vista las filas que el motor ya sacó de su cola (en el aire, con error o saltadas).</summary>
@@ -155,7 +155,7 @@ public sealed partial class MainViewModel
         for (int i = Queue.Count - 1; i >= 0; i--)
             if (!live.Any(q => ReferenceEquals(q, Queue[i].Item)))
                 Queue.RemoveAt(i);
-        RefreshQueueEndTimes();
+        RefreshQueueStartTimes();
     }
 
     /// <summary>
@@ -179,7 +179,7 @@ public sealed partial class MainViewModel
     }
 
     /// <summary>Hora prevista de inicio de cada elemento en cola, a partir de lo que resta de la pista en el aire.</summary>
-    private void RefreshQueueEndTimes()
+    private void RefreshQueueStartTimes()
     {
         var at = DateTime.Now.AddSeconds(GetCurrentSongRemainingSeconds());
         foreach (var row in Queue)
@@ -191,17 +191,17 @@ public sealed partial class MainViewModel
 
     private double CurrentElapsedSeconds()
     {
-        var now = _playout.NowPlaying;
-        if (now == null || now.StartedAt == default) return 0;
+        var current = _playout.NowPlaying;
+        if (current == null || current.StartedAt == default) return 0;
         var paused = _totalPausedTime + (_pausedAt is { } p ? DateTime.Now - p : TimeSpan.Zero);
-        return Math.Max(0, (DateTime.Now - now.StartedAt - paused).TotalSeconds);
+        return Math.Max(0, (DateTime.Now - current.StartedAt - paused).TotalSeconds);
     }
 
     private double GetCurrentSongRemainingSeconds()
     {
-        var now = _playout.NowPlaying;
-        if (now == null || !_playout.IsRunning) return 0;
-        return Math.Max(0, PlayLength(now) - CurrentElapsedSeconds());
+        var current = _playout.NowPlaying;
+        if (current == null || !_playout.IsRunning) return 0;
+        return Math.Max(0, PlayLength(current) - CurrentElapsedSeconds());
     }
 
     // ── En el aire ────────────────────────────────────────────────────────────
@@ -571,13 +571,13 @@ public sealed partial class MainViewModel
     private static Track? PickTrack(List<Track> pool, Rotation rot, List<(string Artist, string Title, DateTime PlayedAt)> recent)
     {
         var now = DateTime.Now;
-        var lastSongs = recent.TakeLast(rot.MinSongsBetweenSameArtist).Select(r => r.Artist).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var recentArtists = recent.TakeLast(rot.MinSongsBetweenSameArtist).Select(r => r.Artist).ToHashSet(StringComparer.OrdinalIgnoreCase);
         bool Allowed(Track t) =>
             !recent.Any(r => string.Equals(r.Title, t.Title, StringComparison.OrdinalIgnoreCase) &&
                              string.Equals(r.Artist, t.Artist, StringComparison.OrdinalIgnoreCase) &&
                              (now - r.PlayedAt).TotalHours < rot.MinHoursBetweenSameSong) &&
             (t.Artist.Length == 0 ||
-             (!lastSongs.Contains(t.Artist) &&
+             (!recentArtists.Contains(t.Artist) &&
               !recent.Any(r => string.Equals(r.Artist, t.Artist, StringComparison.OrdinalIgnoreCase) &&
                                (now - r.PlayedAt).TotalHours < rot.MinHoursBetweenSameArtist)));
         return pool.Where(Allowed).OrderBy(t => t.LastPlayed ?? DateTime.MinValue).FirstOrDefault();
@@ -655,7 +655,7 @@ public sealed partial class MainViewModel
 
     // ── Cartwall y encoder ────────────────────────────────────────────────────
 
-    private readonly List<(WaveOutEvent, AudioFileReader, CartwallButtonViewModel)> _mixChannels = new();
+    private readonly List<(WaveOutEvent Wave, AudioFileReader Reader, CartwallButtonViewModel Button)> _mixChannels = new();
 
     private bool _loopCartActive;
     public bool LoopCartActive { get => _loopCartActive; set => SetProperty(ref _loopCartActive, value); }

@@ -51,7 +51,7 @@ public sealed partial class MainViewModel
             b.IsPlaying = !b.IsPlaying; // el clic ya cambió el botón: el valor final debe notificarse
             try { PlayCartInMix(b); }
             catch (Exception ex) { AddLog($"Cartwall «{b.Label}»: {ex.Message}", LogLevel.Error); }
-            b.IsPlaying = _mixChannels.Any(c => c.Item3 == b);
+            b.IsPlaying = _mixChannels.Any(c => c.Button == b);
         });
         AddCartCategoryCommand = new RelayCommand(async () => await AddCartCategoryAsync());
         AddCartFilesCommand = new RelayCommand(async () => await AddCartFilesAsync());
@@ -186,7 +186,7 @@ public sealed partial class MainViewModel
             _playout.InsertAt(i, items[i]);
             Queue.Insert(i, new QueueItemViewModel(items[i]));
         }
-        RefreshQueueEndTimes();
+        RefreshQueueStartTimes();
     }
 
     // ── URLs de stream programadas ────────────────────────────────────────────
@@ -236,27 +236,27 @@ public sealed partial class MainViewModel
         if (count % Math.Max(1, category.IntroSweeperEvery) != 0) return;
         var sweepers = await _trackRepo.GetByCategoryIdsAsync(await _catRepo.GetAllDescendantIdsAsync(sweeperCat));
         if (sweepers.Count == 0) return;
-        var s = sweepers[Random.Shared.Next(sweepers.Count)];
-        _playout.PlayIntroOverlay(item, s.FilePath, s.LufsIntegrated, s.CueIn, -8);
+        var sweeper = sweepers[Random.Shared.Next(sweepers.Count)];
+        _playout.PlayIntroOverlay(item, sweeper.FilePath, sweeper.LufsIntegrated, sweeper.CueIn, -8);
     }
 
     // ── Emergencia ────────────────────────────────────────────────────────────
 
     private void OpenEmergency()
     {
-        var d = new EmergencyInputDialog { Owner = Application.Current.MainWindow };
-        d.ShowDialog();
-        if (!d.Confirmed) return;
-        bool isStream = d.InputType == EmergencyInputType.Stream;
-        if (d.SwitchNow)
+        var dialog = new EmergencyInputDialog { Owner = Application.Current.MainWindow };
+        dialog.ShowDialog();
+        if (!dialog.Confirmed) return;
+        bool isStream = dialog.InputType == EmergencyInputType.Stream;
+        if (dialog.SwitchNow)
         {
-            if (isStream) _ = StartEmergencyStreamAsync(d.InputName, d.StreamUrl);
-            else ActivateSatelliteEmergency(d.InputName);
+            if (isStream) _ = StartEmergencyStreamAsync(dialog.InputName, dialog.StreamUrl);
+            else ActivateSatelliteEmergency(dialog.InputName);
             return;
         }
         (_emergencyPending, _pendingEmergencyName, _pendingEmergencyUrl, _pendingEmergencyIsStream) =
-            (true, d.InputName, d.StreamUrl, isStream);
-        AddLog($"Emergencia «{d.InputName}» al terminar la pista", LogLevel.Warning);
+            (true, dialog.InputName, dialog.StreamUrl, isStream);
+        AddLog($"Emergencia «{dialog.InputName}» al terminar la pista", LogLevel.Warning);
     }
 
     // ── Cartwall ──────────────────────────────────────────────────────────────

@@ -9,4 +9,3 @@ public enum PlayMode
     Auto,
     Manual
 }
-public enum LogLevel { Info, Warning, Error }

@@ -1,0 +1,3 @@
+namespace DordaNia.UI.ViewModels;
+
+public enum LogLevel { Info, Warning, Error }
