@@ -45,8 +45,8 @@ public static class LufsAnalyzer
         int overlapFrames = (int)(sampleRate * OverlapMs / 1000.0);
 
         // Interleaved buffers for reading and per-block accumulation
-        float[] readBuffer  = new float[blockFrames * channels];
-        float[] blockBuffer   = new float[blockFrames * channels];
+        float[] readBuffer   = new float[blockFrames * channels];
+        float[] blockBuffer  = new float[blockFrames * channels];
         int     blockWritten = 0;
 
         // K-weighting filter states (simple 2-stage biquad per channel)

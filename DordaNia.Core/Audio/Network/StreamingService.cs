@@ -290,9 +290,9 @@ public sealed class StreamingService : IDisposable
     {
         // 882 interleaved floats make 441 stereo frames, which is 10 ms at 44100 Hz.
         const int         blockSamples = 882;
-        float[]           floatBuf  = new float[blockSamples];
-        byte[]            byteBuf   = new byte[blockSamples * 4];
-        int               emptyReads = 0;
+        float[]           floatBuf     = new float[blockSamples];
+        byte[]            byteBuf      = new byte[blockSamples * 4];
+        int               emptyReads   = 0;
 
         try
         {
